@@ -1,0 +1,69 @@
+// Stand-in for BepInEx's logging: log sources, levels and listeners.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public interface ILogSource : IDisposable
+    {
+        string SourceName { get; }
+        event EventHandler<LogEventArgs> LogEvent;
+    }
+
+    public interface ILogListener : IDisposable
+    {
+        void LogEvent(object sender, LogEventArgs eventArgs);
+    }
+
+    public class LogEventArgs : EventArgs
+    {
+        public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
+        public object Data { get; }
+        public LogLevel Level { get; }
+        public ILogSource Source { get; }
+        public override string ToString() => "[" + Level + ":" + Source.SourceName + "] " + Data;
+    }
+
+    public class ManualLogSource : ILogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public string SourceName { get; }
+        public event EventHandler<LogEventArgs> LogEvent;
+
+        public void Log(LogLevel level, object data) => LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+        public void Dispose() => Logger.Sources.Remove(this);
+    }
+
+    public static class Logger
+    {
+        public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
+        public static ICollection<ILogSource> Sources { get; } = new SourceList();
+
+        public static ManualLogSource CreateLogSource(string sourceName)
+        {
+            var source = new ManualLogSource(sourceName);
+            Sources.Add(source);
+            return source;
+        }
+
+        private static void Forward(object sender, LogEventArgs e)
+        {
+            foreach (var l in new List<ILogListener>(Listeners)) l.LogEvent(sender, e);
+        }
+
+        private class SourceList : List<ILogSource>, ICollection<ILogSource>
+        {
+            void ICollection<ILogSource>.Add(ILogSource item) { Add(item); item.LogEvent += Forward; }
+            bool ICollection<ILogSource>.Remove(ILogSource item) { item.LogEvent -= Forward; return Remove(item); }
+        }
+    }
+}

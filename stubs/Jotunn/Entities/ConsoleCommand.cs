@@ -1,0 +1,17 @@
+// Replacement for Jotunn's ConsoleCommand: the base of a plugin's console command.
+using System.Collections.Generic;
+
+namespace Jotunn.Entities
+{
+    public abstract class ConsoleCommand
+    {
+        public abstract string Name { get; }
+        public abstract string Help { get; }
+        public virtual bool IsCheat => false;
+        public virtual bool IsNetwork => false;
+        public virtual bool OnlyServer => false;
+        public virtual bool IsSecret => false;
+        public abstract void Run(string[] args);
+        public virtual List<string> CommandOptionList() => null;
+    }
+}
