@@ -65,7 +65,7 @@ namespace Host
         }
 
         // Loading a world: the game's main objects wake (ZNet as a listen server, ZNetScene,
-        // ObjectDB), then the local player spawns with the hammer in hand.
+        // ObjectDB, ZoneSystem, EnvMan), then the local player spawns with the hammer in hand.
         public static void EnterWorld()
         {
             if (s_menu) Object.DestroyImmediate(s_menu);
@@ -74,6 +74,8 @@ namespace Host
             World.AddComponent<ZNet>();
             World.AddComponent<ZNetScene>().m_prefabs = Content.NetPrefabs.ToList();
             World.AddComponent<ObjectDB>().m_items = Content.Items.ToList();
+            World.AddComponent<ZoneSystem>();
+            World.AddComponent<EnvMan>();
             World.SetActive(true);
 
             var player = new GameObject("Player").AddComponent<Player>();
