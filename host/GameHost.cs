@@ -45,6 +45,7 @@ namespace Host
             Options = options;
             BepInEx.Paths.SetExecutablePath(Path.Combine(options.Root, "valheim.x86_64"));
             Content.Create(options.Without);
+            WorldMap.Lay();
             var console = new GameObject("Console");
             console.AddComponent<global::Console>();
             Verbs.Register();
@@ -79,6 +80,7 @@ namespace Host
             World.SetActive(true);
 
             var player = new GameObject("Player").AddComponent<Player>();
+            player.transform.position = WorldMap.Spawn;
             player.SetLocalPlayer();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             player.SetPlaceMode(hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null);
