@@ -33,8 +33,8 @@ namespace Host
     public static class GameHost
     {
         // The plugins of this project, then the other plugins they reach (stand-ins, optional).
-        public static readonly string[] Plugins = { "ExtraPiles" };
-        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles" };
+        public static readonly string[] Plugins = { "ExtraPiles", "Tides" };
+        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles", "Seasons", "Seasonality" };
 
         public static HostOptions Options { get; private set; }
         public static GameObject World { get; private set; }
@@ -49,6 +49,7 @@ namespace Host
             var console = new GameObject("Console");
             console.AddComponent<global::Console>();
             Verbs.Register();
+            TidesWorld.Register();
 
             var names = new[] { "Jotunn" }.Concat(OptionalPlugins.Where(p => !options.Without.Contains(p))).Concat(Plugins);
             Chainloader.Start(names.Select(n => Assembly.Load(new AssemblyName(n))).ToList());
@@ -78,8 +79,11 @@ namespace Host
             World.AddComponent<ZoneSystem>();
             World.AddComponent<EnvMan>();
             World.SetActive(true);
+            TidesWorld.Create(World.transform);
 
-            var player = new GameObject("Player").AddComponent<Player>();
+            var body = new GameObject("Player");
+            body.AddComponent<CapsuleCollider>().height = 1.8f;
+            var player = body.AddComponent<Player>();
             player.transform.position = WorldMap.Spawn;
             player.SetLocalPlayer();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer");

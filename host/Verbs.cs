@@ -1,4 +1,5 @@
 // The game console's own verbs that let a person do what a player does in this world.
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -11,6 +12,11 @@ namespace Host
     {
         internal static readonly List<GameObject> Spawned = new List<GameObject>();
 
+        private static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
+        private static string Now() => "day " + EnvMan.instance.GetDay() + ", time of day " + F(EnvMan.instance.GetDayFraction());
+        private static string Pos() => "player at " + Player.m_localPlayer.transform.position.ToString() + " in " +
+            WorldGenerator.instance.GetBiome(Player.m_localPlayer.transform.position);
+
         internal static void Register()
         {
             new Terminal.ConsoleCommand("help", "lists the console commands", args =>
@@ -22,6 +28,61 @@ namespace Host
                 float seconds = args.TryParameterFloat(1, 1f);
                 FrameLoop.Run(seconds);
                 args.Context.AddString("waited " + seconds.ToString(CultureInfo.InvariantCulture) + " s");
+            });
+            new Terminal.ConsoleCommand("skiptime", "[seconds] - lets game time jump ahead (default a day)", args =>
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + args.TryParameterFloat(1, EnvMan.instance.m_dayLengthSec));
+                FrameLoop.Step();
+                args.Context.AddString(Now());
+            });
+            new Terminal.ConsoleCommand("tod", "[fraction] - moves the time on to that time of day (0 midnight, 0.5 noon)", args =>
+            {
+                double day = EnvMan.instance.m_dayLengthSec, now = ZNet.instance.GetTimeSeconds();
+                double at = Math.Floor(now / day) * day + Mathf.Repeat(args.TryParameterFloat(1, 0.5f), 1f) * day;
+                ZNet.instance.SetNetTime(at < now ? at + day : at);
+                FrameLoop.Step();
+                args.Context.AddString(Now());
+            });
+            new Terminal.ConsoleCommand("goto", "[x] [z] - moves the player to that place, on the ground", args =>
+            {
+                var p = new Vector3(args.TryParameterFloat(1, 0f), 0f, args.TryParameterFloat(2, 0f));
+                p.y = ZoneSystem.instance.GetGroundHeight(p);
+                Player.m_localPlayer.transform.position = p;
+                args.Context.AddString(Pos());
+            });
+            new Terminal.ConsoleCommand("pos", "shows where the player is", args => args.Context.AddString(Pos()));
+            new Terminal.ConsoleCommand("walk", "[seconds] - the player runs straight ahead for that long", args =>
+            {
+                var player = Player.m_localPlayer;
+                float seconds = args.TryParameterFloat(1, 1f);
+                Vector3 start = player.transform.position;
+                player.m_moveDir = player.transform.forward;
+                FrameLoop.Run(seconds);
+                player.m_moveDir = Vector3.zero;
+                float metres = Vector3.Distance(start, player.transform.position);
+                args.Context.AddString("walked " + F(metres) + " m in " + F(seconds) + " s (" + F(metres / seconds) + " m/s), " + Pos());
+            });
+            new Terminal.ConsoleCommand("config", "[key] [value] | click [button] - the configuration manager: lists, sets or clicks", args =>
+            {
+                var entries = BepInEx.Bootstrap.Chainloader.Plugins.SelectMany(p => p.Config.Keys.Select(k => p.Config[k])).ToList();
+                if (args.Length > 2 && args[1] == "click")
+                {
+                    GUILayout.Click(string.Join(" ", args.Args.Skip(2)));
+                }
+                else if (args.Length > 2)
+                {
+                    string key = string.Join(" ", args.Args.Skip(1).Take(args.Length - 2));
+                    var entry = entries.FirstOrDefault(e => e.Definition.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
+                    if (entry == null) { args.Context.AddString("no such setting " + key); return; }
+                    entry.SetSerializedValue(args[args.Length - 1]);
+                }
+                foreach (var e in entries)
+                {
+                    GUILayout.Drawn.Clear();
+                    foreach (var drawer in e.Description.Tags.OfType<Jotunn.Utils.ConfigurationManagerAttributes>()) drawer.CustomDrawer?.Invoke(e);
+                    args.Context.AddString(System.IO.Path.GetFileName(e.ConfigFile.ConfigFilePath) + " " + e.Definition + " = " + e.GetSerializedValue() +
+                        string.Concat(GUILayout.Drawn.Select(b => " [" + b + "]")));
+                }
             });
             new Terminal.ConsoleCommand("pieces", "lists the pieces the player can build with the tool in hand", args =>
             {

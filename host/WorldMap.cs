@@ -13,6 +13,7 @@ namespace Host
             WorldGenerator.Regions.Clear();
             Add(Heightmap.Biome.Ocean, -1000f, -1000f, 940f, 2000f, 10f);     // sea west of x = -60
             Add(Heightmap.Biome.Swamp, 40f, -50f, 100f, 100f, 29.6f);         // swamp, 0.4 m under the sea level
+            Add(Heightmap.Biome.Swamp, 90f, -10f, 20f, 20f, 29f);             // a pond in the swamp, 1 m deep
             Add(Heightmap.Biome.Mountain, -1000f, 300f, 2000f, 700f, 120f);   // mountains north of z = 300
         }
 

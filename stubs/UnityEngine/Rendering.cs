@@ -331,3 +331,9 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }
+
+// Imported by a plugin without a member of it being called.
+namespace UnityEngine.Experimental.Rendering
+{
+    internal static class Namespace { }
+}

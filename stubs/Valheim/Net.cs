@@ -32,14 +32,16 @@ public class ZNet : MonoBehaviour
         m_routedRpc = new ZRoutedRpc(IsServer());
     }
 
+    // Start, Update and OnDestroy are public: plugins name them (nameof), as against the game's
+    // publicized assembly.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() { }
+    public void Start() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() => m_netTime += Time.deltaTime;
+    public void Update() => m_netTime += Time.deltaTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDestroy()
+    public void OnDestroy()
     {
         if (m_instance != this) return;
         m_instance = null;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Jotunn.Entities;
 using Tides.Core;
 using Tides.Systems;
@@ -8,7 +9,7 @@ namespace Tides.Commands;
 public class TidesDebugCattailCommand : ConsoleCommand
 {
     public override string Name => "tides_debug_cattail";
-    public override string Help => "Moves cattails up or down by their minOffset and maxOffset and back";
+    public override string Help => "Test Move Vegetation: raises every cattail instance by 2 m";
 
     /// <summary>
     /// Runs only in a loaded world. It calls the +2 m debug move on renderers using the cattail
@@ -18,7 +19,13 @@ public class TidesDebugCattailCommand : ConsoleCommand
 
     public override void Run(string[] args)
     {
+        Console.instance.Print("tides_debug_cattail command response.");
         // Must match the exact material name that TryRegister tracks for cattails.
         VegetationSystem.TestMoveVegetation("vass");
+    }
+
+    public override List<string> CommandOptionList()
+    {
+        return new List<string>();
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Jotunn.Entities;
 using Tides.Core;
 using Tides.Systems;
@@ -8,7 +9,7 @@ namespace Tides.Commands;
 public class TidesDebugLilyCommand : ConsoleCommand
 {
     public override string Name => "tides_debug_lily";
-    public override string Help => "Moves waterlilies up or down by their minOffset and maxOffset and back";
+    public override string Help => "Test Move Vegetation: raises every water lily instance by 2 m";
 
     /// <summary>
     /// Runs only in a loaded world. It calls the +2 m debug move on renderers using the lily
@@ -18,7 +19,13 @@ public class TidesDebugLilyCommand : ConsoleCommand
 
     public override void Run(string[] args)
     {
+        Console.instance.Print("tides_debug_lily command response.");
         // Must match the exact material name that TryRegister tracks for lilies.
         VegetationSystem.TestMoveVegetation("clutter_waterlilies");
+    }
+
+    public override List<string> CommandOptionList()
+    {
+        return new List<string>();
     }
 }

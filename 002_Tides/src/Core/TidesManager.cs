@@ -1,17 +1,27 @@
 using Jotunn.Utils;
 using Tides.Systems;
+using UnityEngine;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
 
 namespace Tides.Core;
 
 /// <summary>
-/// Tracks whether a world is loaded. On the first frame with ZNet present, it clears the debug
-/// flags and positions the water once.
+/// Tracks whether a world is loaded. ZNet.Start opens the gate and ZNet.OnDestroy closes it. On the
+/// first frame of a world it clears the debug flags; on every frame it moves the water and the
+/// plants.
 /// </summary>
 internal class TidesManager
 {
     private static bool isWorldReady = false;
+    private static bool _worldReady = false;
+
     internal static void Update()
     {
+        // Nothing runs until SetWorldReady(true), so tides and plants are never moved before
+        // the world is ready.
+        if (!_worldReady) return;
         if (ZNet.instance != null)
         {
             if (!isWorldReady)
@@ -26,6 +36,10 @@ internal class TidesManager
             // Cleared when ZNet is gone, so the next world initializes again.
             isWorldReady = false;
         }
+        TideSystem.UpdateTides();
+        // Runs after UpdateTides so plants follow this frame's offset.
+        VegetationSystem.Update(TideSystem._lastTideOffset);
+        if (Diagnostics.DebugTidesEnabled) Jotunn.Logger.LogInfo($"_lastTideOffset={TideSystem._lastTideOffset}");
     }
 
     private static void PerformFullInitialization()
@@ -35,6 +49,8 @@ internal class TidesManager
 
     internal static void SetWorldReady(bool ready = true)
     {
-        isWorldReady = ready;
+        _worldReady = ready;
+        // Cleared when the world is left, so the next world initializes again.
+        if (!ready) isWorldReady = false;
     }
 }

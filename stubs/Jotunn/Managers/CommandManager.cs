@@ -1,4 +1,5 @@
-// Replacement for Jotunn's CommandManager: adds each ConsoleCommand to the game's console.
+// Replacement for Jotunn's CommandManager: adds each ConsoleCommand to the game's console, which
+// refuses a command that is valid only in a loaded world while none is.
 using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Entities;
@@ -20,7 +21,11 @@ namespace Jotunn.Managers
                 return;
             }
             m_commands.Add(cmd);
-            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args.Args.Skip(1).ToArray()),
+            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args =>
+            {
+                if (cmd.Valid == ValidObjects.NotMainMenu && !ZNet.instance) args.Context.AddString(cmd.Name + " runs only in a loaded world");
+                else cmd.Run(args.Args.Skip(1).ToArray());
+            },
                 cmd.IsCheat, cmd.IsNetwork, cmd.OnlyServer, cmd.IsSecret, optionsFetcher: cmd.CommandOptionList);
         }
     }
