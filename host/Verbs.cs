@@ -51,6 +51,8 @@ namespace Host
                 args.Context.AddString(Pos());
             });
             new Terminal.ConsoleCommand("pos", "shows where the player is", args => args.Context.AddString(Pos()));
+            new Terminal.ConsoleCommand("logout", "leaves the world for the main menu", args => GameHost.LeaveWorld());
+            new Terminal.ConsoleCommand("login", "loads the world again from the main menu", args => { if (!ZNet.instance) GameHost.EnterWorld(); });
             new Terminal.ConsoleCommand("walk", "[seconds] - the player runs straight ahead for that long", args =>
             {
                 var player = Player.m_localPlayer;
