@@ -33,8 +33,8 @@ namespace Host
     public static class GameHost
     {
         // The plugins of this project, then the other plugins they reach (stand-ins, optional).
-        public static readonly string[] Plugins = { "ExtraPiles", "Tides" };
-        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles", "Seasons", "Seasonality" };
+        public static readonly string[] Plugins = { "ExtraPiles", "Tides", "NaturalForces" };
+        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles", "Seasons", "Seasonality", "FarLands", "StarLevelSystem" };
 
         public static HostOptions Options { get; private set; }
         public static GameObject World { get; private set; }
@@ -45,6 +45,7 @@ namespace Host
             Options = options;
             BepInEx.Paths.SetExecutablePath(Path.Combine(options.Root, "valheim.x86_64"));
             Content.Create(options.Without);
+            NaturalWorld.Create(options.Without);
             WorldMap.Lay();
             var console = new GameObject("Console");
             console.AddComponent<global::Console>();
@@ -52,12 +53,18 @@ namespace Host
             TidesWorld.Register();
 
             var names = new[] { "Jotunn" }.Concat(OptionalPlugins.Where(p => !options.Without.Contains(p))).Concat(Plugins);
-            Chainloader.Start(names.Select(n => Assembly.Load(new AssemblyName(n))).ToList());
+            Chainloader.Start(names.Select(Load).ToList());
 
             MainMenu();
             FrameLoop.Step();
             EnterWorld();
             FrameLoop.Run(1f);
+        }
+
+        private static Assembly Load(string name)
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "plugins", name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFrom(file) : Assembly.Load(new AssemblyName(name));
         }
 
         public static void MainMenu()
@@ -88,6 +95,7 @@ namespace Host
             player.SetLocalPlayer();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             player.SetPlaceMode(hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null);
+            NaturalWorld.Enter(World);
         }
 
         public static void LeaveWorld()

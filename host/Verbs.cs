@@ -19,6 +19,7 @@ namespace Host
 
         internal static void Register()
         {
+            NaturalWorld.RegisterVerbs();
             new Terminal.ConsoleCommand("help", "lists the console commands", args =>
             {
                 foreach (var c in Terminal.commands.Values.OrderBy(c => c.Command)) args.Context.AddString(c.Command + " - " + c.Description);

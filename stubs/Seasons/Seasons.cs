@@ -1,5 +1,5 @@
 // Stand-in for the Seasons plugin (shudnal.Seasons): a calendar that follows the world's day, four
-// seasons of ten days each from spring, held in the static seasonState; in winter the water
+// seasons of ten days each from spring, held in the static seasonState (season, day, lengths); in winter the water
 // surfaces freeze over its first three days and stay frozen to its end.
 using BepInEx;
 using UnityEngine;
@@ -24,6 +24,10 @@ namespace Seasons
         private static float WorldDay => EnvMan.instance ? EnvMan.instance.GetDay() + EnvMan.instance.GetDayFraction() : 0f;
 
         private Seasons.Season GetCurrentSeason() => (Seasons.Season)((int)(WorldDay / DaysInSeason) % 4);
+        private int GetCurrentDay() => (int)(WorldDay % DaysInSeason) + 1;
+        private int GetDaysInSeason(Seasons.Season season) => DaysInSeason;
+        private int GetYearLengthInDays() => 4 * DaysInSeason;
+        private int GetCurrentWorldDay() => (int)WorldDay;
 
         // 0 = open water, 1 = frozen.
         public float GetWaterSurfaceFreezeStatus() =>

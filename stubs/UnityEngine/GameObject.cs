@@ -58,6 +58,7 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
             AttachSilently(c);
+            if (c is ParticleSystem && !GetComponent<ParticleSystemRenderer>()) AddComponent<ParticleSystemRenderer>();
             if (c is MonoBehaviour mb && activeInHierarchy) Lifecycle.Awake(mb);
             return c;
         }

@@ -20,6 +20,9 @@ public class ZNet : MonoBehaviour
     public static string m_worldName = "Dedicated";
     public static long m_worldUID = 1;
 
+    // The loaded world, while one is.
+    public static World World { get; private set; }
+
     private double m_netTime = 2040.0;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<string> m_adminList = new List<string>();
@@ -29,6 +32,7 @@ public class ZNet : MonoBehaviour
     private void Awake()
     {
         m_instance = this;
+        World = new World { m_name = m_worldName, m_uid = m_worldUID };
         m_routedRpc = new ZRoutedRpc(IsServer());
     }
 
@@ -45,18 +49,21 @@ public class ZNet : MonoBehaviour
     {
         if (m_instance != this) return;
         m_instance = null;
+        World = null;
         ZRoutedRpc.instance = null;
     }
 
-    public bool IsServer() => true;
+    // A client in a test of what clients do; the host itself is a listen server.
+    public bool m_isServer = true;
+
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * 10000000.0));
     public void SetNetTime(double time) => m_netTime = time;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
-    public ConnectionStatus GetConnectionStatus() => ConnectionStatus.Connected;
-    public static ConnectionStatus GetConnectionStatusStatic() => m_instance ? ConnectionStatus.Connected : ConnectionStatus.None;
+    public static ConnectionStatus GetConnectionStatus() => m_instance ? ConnectionStatus.Connected : ConnectionStatus.None;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public int GetNrOfPlayers() => m_peers.Count + 1;
@@ -73,6 +80,12 @@ public class ZNet : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
+}
+
+public class World
+{
+    public string m_name = "";
+    public long m_uid;
 }
 
 public interface ISocket

@@ -29,6 +29,7 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
     public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
+    public void Destroy(GameObject go) => Object.Destroy(go);
 }
 
 public static class StringExtensionMethods
@@ -52,6 +53,8 @@ public static class StringExtensionMethods
 
 public static class Utils
 {
+    public static Camera GetMainCamera() => Camera.main;
+
     // A prefab's name: the object's name without the "(Clone)" Unity adds to copies.
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static string GetPrefabName(string name)

@@ -37,7 +37,7 @@ namespace NaturalForces.Atmosphere
         /// </summary>
         public readonly List<EnvStep> Weather = new List<EnvStep>();
 
-        public AtmosphereProfile Env(EventPhase phase, float fromProgress, string env)
+        public AtmosphereProfile Env(EventPhase phase, float fromProgress, string? env = null)
         {
             Weather.Add(new EnvStep { Phase = phase, From = fromProgress, Env = env });
             return this;

@@ -108,7 +108,7 @@ public static class BloodMoonController
         if (sub == "spawn")
         {
             // Frische Wünsche an dich – testet den Client-Spawn auch ohne laufendes Event (dein Biom zählt).
-            int n = 3; if (args.Length >= 3) int.TryParse(args[2], out n); n = Mathf.Clamp(n, 1, 10);
+            int n = 3; if (args.Length >= 3 && !int.TryParse(args[2], out n)) n = 3; n = Mathf.Clamp(n, 1, 10);
             SendRequest(sender, KindHorde, n);
             return $"Blutmond-Horde ({n}) wird bei dir gespawnt (auch ohne laufendes Event, zum Testen).";
         }
@@ -296,6 +296,8 @@ public static class BloodMoonController
     // ---------- Owner: Abzug, Sterne vergeben und zurücknehmen ----------
     static readonly Dictionary<Character, float> _firstSeen = new Dictionary<Character, float>();
     static float _scanTimer;
+    /// <summary>A blood moon ran here; its horde leaves once no player is near.</summary>
+    static bool _moonLingers;
 
     static void OwnerScan()
     {
@@ -308,8 +310,11 @@ public static class BloodMoonController
         var ev = NaturalForces.Core.EventDirector.Current;
         var prof = ActiveProfile;
         bool bonusNow = prof != null && prof.StarBonusActive(ev.Phase);
-        // spawned mobs leave with the moon (and during the recovery phase)
-        bool cleanup = prof == null || ev.Phase == NaturalForces.Core.EventPhase.Recovery;
+        // spawned mobs leave with the moon (and during the recovery phase); without a moon, mobs
+        // of 'nf bm spawn' stay
+        if (prof != null) _moonLingers = true;
+        bool cleanup = prof == null ? _moonLingers : ev.Phase == NaturalForces.Core.EventPhase.Recovery;
+        bool hordeLeft = false;
 
         foreach (var c in Character.GetAllCharacters().ToList())
         {
@@ -321,6 +326,7 @@ public static class BloodMoonController
             {
                 // Nur wegräumen, wenn kein Spieler im Umkreis von 30 m ist.
                 if (Player.GetClosestPlayer(c.transform.position, 30f) == null) ZNetScene.instance.Destroy(c.gameObject);
+                else hordeLeft = true;
                 continue;
             }
             if (bonusNow)
@@ -342,7 +348,7 @@ public static class BloodMoonController
                     }
                 }
             }
-            else if (zdo.GetBool(ZdoStar))     // Mondende: Stufe wieder abgeben
+            else if (zdo.GetBool(ZdoStar) && !zdo.GetBool(ZdoSpawned))     // Mondende: Stufe wieder abgeben (Horde behält ihre)
             {
                 int baseLevel = zdo.GetInt(ZdoBaseLevel, -1);
                 // Nur zurücksetzen, wenn die Stufe noch die vom Blutmond erhöhte ist.
@@ -354,6 +360,7 @@ public static class BloodMoonController
                 zdo.Set(ZdoStar, false); zdo.Set(ZdoBaseLevel, 0);
             }
         }
+        if (prof == null && !hordeLeft) _moonLingers = false;
         // Cleared completely when no bonus is active. Above 500 entries, destroyed creatures are
         // dropped; Unity compares them equal to null.
         if (_firstSeen.Count > 500 || !bonusNow)

@@ -36,7 +36,7 @@ namespace NaturalForces.Core
         /// <summary>Counter for resends.</summary>
         public int Revision;
 
-        public bool IsActive => Phase != EventPhase.Inactive && !string.IsNullOrEmpty(EventId);
+        public bool IsActive => Phase != EventPhase.None && !string.IsNullOrEmpty(EventId);
         /// <summary>
         /// Looked up on every access; null when the id is not registered, for example an id
         /// received from a peer that lacks it.

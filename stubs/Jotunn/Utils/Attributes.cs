@@ -20,6 +20,16 @@ namespace Jotunn.Utils
         public VersionStrictness EnforceSameVersion { get; }
     }
 
+    public enum AdminOnlyStrictness { IfOnServer, Always }
+
+    // Admin-only config entries are synced from the server; Always locks them on every client.
+    [AttributeUsage(AttributeTargets.Class)]
+    public class SynchronizationModeAttribute : Attribute
+    {
+        public SynchronizationModeAttribute(AdminOnlyStrictness enforceAdminOnly) { EnforceAdminOnly = enforceAdminOnly; }
+        public AdminOnlyStrictness EnforceAdminOnly { get; }
+    }
+
     public class ConfigurationManagerAttributes
     {
         public bool? IsAdminOnly;
