@@ -1,9 +1,8 @@
 // The world's parts that 001_NaturalForces acts on: the ground as a collider, weather
 // environments per biome, the sun, clouds and sky, a hut with a roof and a bed, trees, creatures
-// for the blood moon, the camera, music and ambient sound, raids; and the console's verbs to let
-// time pass, set the time of day, move, sleep and start raids.
+// for the blood moon, the camera, music and ambient sound, raids; and the console's verbs to sleep
+// and to start and end raids.
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -107,7 +106,7 @@ namespace Host
         {
             var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
             go.transform.SetParent(parent, false);
-            go.transform.position = position;
+            go.transform.localPosition = position;
             return go;
         }
 
@@ -153,33 +152,6 @@ namespace Host
 
         internal static void RegisterVerbs()
         {
-            new Terminal.ConsoleCommand("tod", "[0-1] - sets the time of day (0.5 noon, 0 midnight)", args =>
-            {
-                var env = EnvMan.instance;
-                double day = env.m_dayLengthSec, t = ZNet.instance.GetTimeSeconds();
-                ZNet.instance.SetNetTime(System.Math.Floor(t / day) * day + args.TryParameterFloat(1, 0.5f) * day);
-                FrameLoop.Step();
-                args.Context.AddString("day " + env.GetDay() + ", time of day " + env.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture));
-            });
-            new Terminal.ConsoleCommand("skiptime", "[seconds] - lets the world's clock jump ahead (default one day)", args =>
-            {
-                var env = EnvMan.instance;
-                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + args.TryParameterFloat(1, env.m_dayLengthSec));
-                FrameLoop.Step();
-                args.Context.AddString("day " + env.GetDay() + ", time of day " + env.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture));
-            });
-            new Terminal.ConsoleCommand("goto", "[x] [z] - moves the player there, onto the ground", args =>
-            {
-                float x = args.TryParameterFloat(1, 0f), z = args.TryParameterFloat(2, 0f);
-                Player.m_localPlayer.transform.position = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z);
-                args.Context.AddString("moved to " + Player.m_localPlayer.transform.position);
-            });
-            new Terminal.ConsoleCommand("pos", "- where the player stands: position, biome, roof, health", args =>
-            {
-                var p = Player.m_localPlayer;
-                args.Context.AddString("pos " + p.transform.position + " " + p.GetCurrentBiome() + (p.InShelter() ? ", under a roof" : ", in the open")
-                    + ", health " + p.GetHealth().ToString("0.#", CultureInfo.InvariantCulture));
-            });
             new Terminal.ConsoleCommand("sleep", "- lies down in the nearest bed", args =>
             {
                 var p = Player.m_localPlayer;

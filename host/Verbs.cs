@@ -15,7 +15,8 @@ namespace Host
         private static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
         private static string Now() => "day " + EnvMan.instance.GetDay() + ", time of day " + F(EnvMan.instance.GetDayFraction());
         private static string Pos() => "player at " + Player.m_localPlayer.transform.position.ToString() + " in " +
-            WorldGenerator.instance.GetBiome(Player.m_localPlayer.transform.position);
+            WorldGenerator.instance.GetBiome(Player.m_localPlayer.transform.position) + (Player.m_localPlayer.InShelter() ? ", under a roof" : ", in the open") +
+            ", health " + F(Player.m_localPlayer.GetHealth());
 
         internal static void Register()
         {

@@ -171,7 +171,7 @@ public class ZRoutedRpc
     {
         var pkg = new ZPackage();
         ZRpc.Serialize(parameters, ref pkg);
-        HandleRoutedRPC(sender, methodName, pkg);
+        HandleRoutedRPC(sender, methodName, new ZPackage(pkg.GetArray()));
     }
 
     private void HandleRoutedRPC(long sender, string methodName, ZPackage pkg)
