@@ -33,8 +33,8 @@ namespace Host
     public static class GameHost
     {
         // The plugins of this project, then the other plugins they reach (stand-ins, optional).
-        public static readonly string[] Plugins = { "ExtraPiles", "Tides", "NaturalForces" };
-        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles", "Seasons", "Seasonality", "FarLands", "StarLevelSystem" };
+        public static readonly string[] Plugins = { "ExtraPiles", "Tides", "NaturalForces", "PortalPreload" };
+        public static readonly string[] OptionalPlugins = { "DynamicStoragePiles", "Seasons", "Seasonality", "FarLands", "StarLevelSystem", "TargetPortal" };
 
         public static HostOptions Options { get; private set; }
         public static GameObject World { get; private set; }
@@ -46,6 +46,7 @@ namespace Host
             BepInEx.Paths.SetExecutablePath(Path.Combine(options.Root, "valheim.x86_64"));
             Content.Create(options.Without);
             NaturalWorld.Create(options.Without);
+            PortalWorld.Create();
             WorldMap.Lay();
             var console = new GameObject("Console");
             console.AddComponent<global::Console>();
@@ -96,6 +97,7 @@ namespace Host
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             player.SetPlaceMode(hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null);
             NaturalWorld.Enter(World);
+            PortalWorld.Enter();
         }
 
         public static void LeaveWorld()

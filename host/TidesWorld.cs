@@ -54,7 +54,8 @@ namespace Host
                 go.GetComponent<InstanceRenderer>().AddInstance(new Vector3(p.x, floats ? ZoneSystem.instance.m_waterLevel : ZoneSystem.instance.GetGroundHeight(p), p.z), Quaternion.identity, 1f);
         }
 
-        // The console's view of the water: heights of the plane and the volumes, and of each plant.
+        // The console's view of the water: heights of the plane and the volumes, and of each plant
+        // (the clutter system's grass aside).
         internal static void Register()
         {
             new Terminal.ConsoleCommand("water", "shows the height of the water and of the plants on it", args =>
@@ -63,7 +64,7 @@ namespace Host
                 args.Context.AddString("WaterPlane y=" + (plane ? F(plane.transform.position.y) : "-"));
                 foreach (var water in WaterVolume.Instances)
                     args.Context.AddString(water.name + " y=" + F(water.transform.position.y) + " surface y=" + F(water.m_waterSurface.transform.position.y));
-                foreach (var r in InstanceRenderer.Instances)
+                foreach (var r in InstanceRenderer.Instances.Where(r => !r.GetComponentInParent<ClutterSystem>()))
                 {
                     var m = (Matrix4x4[])s_instances.GetValue(r);
                     args.Context.AddString(r.m_material.name + ": " + string.Join(", ", m.Take((int)s_count.GetValue(r)).Select(x => "(" + F(x.m03) + ", " + F(x.m13) + ", " + F(x.m23) + ")")));

@@ -21,6 +21,7 @@ namespace Host
         internal static void Register()
         {
             NaturalWorld.RegisterVerbs();
+            PortalVerbs.Register();
             new Terminal.ConsoleCommand("help", "lists the console commands", args =>
             {
                 foreach (var c in Terminal.commands.Values.OrderBy(c => c.Command)) args.Context.AddString(c.Command + " - " + c.Description);
@@ -61,8 +62,9 @@ namespace Host
                 float seconds = args.TryParameterFloat(1, 1f);
                 Vector3 start = player.transform.position;
                 player.m_moveDir = player.transform.forward;
-                FrameLoop.Run(seconds);
+                for (int i = Mathf.Max(1, Mathf.RoundToInt(seconds / FrameLoop.FrameSeconds)); i > 0 && !player.IsTeleporting(); i--) FrameLoop.Step();
                 player.m_moveDir = Vector3.zero;
+                if (player.IsTeleporting()) { args.Context.AddString("walked into a portal: " + PortalVerbs.Landed()); return; }
                 float metres = Vector3.Distance(start, player.transform.position);
                 args.Context.AddString("walked " + F(metres) + " m in " + F(seconds) + " s (" + F(metres / seconds) + " m/s), " + Pos());
             });

@@ -242,8 +242,8 @@ public class PortalPreview : MonoBehaviour
   {
     if (_mesh == null) return;
 
-    var grow = reveal != RevealStyle.Off && _reveal < 1;
-    if (style == ViewStyle.Plain && !grow)
+    var grow = reveal != RevealStyle.Fade && _reveal < 1;
+    if (style == ViewStyle.Clear && !grow)
     {
       // Plain without a reveal restores the base arrays once, then skips the upload on later
       // frames.
@@ -485,7 +485,7 @@ public class PortalPreview : MonoBehaviour
     SetSwirlHidden(HideVanillaSwirl.Value.IsOn());
     var reveal = Reveal.Value;
 
-    if (reveal == RevealStyle.Off)
+    if (reveal == RevealStyle.Fade)
     {
       _reveal = 1f;
       if (_fade < 1)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using PortalPreload.Compat;
 using UnityEngine;
 
 namespace PortalPreload;

@@ -7,6 +7,7 @@ namespace UnityEngine
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider

@@ -1,4 +1,4 @@
-// Stand-in for Unity's lights, cameras, line and particle renderers, the scene's render settings
+// Stand-in for Unity's lights, line and particle renderers, the scene's render settings
 // and the graphics device: state holders that draw nothing.
 using System.Collections.Generic;
 using System.Linq;
@@ -17,22 +17,13 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public class Camera : Behaviour
-    {
-        public float farClipPlane = 1000f;
-        public float nearClipPlane = 0.3f;
-        public float fieldOfView = 60f;
-
-        // The first enabled camera tagged MainCamera.
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.CompareTag("MainCamera"));
-    }
-
     public static class RenderSettings
     {
         public static bool fog = true;
         public static Color fogColor = Color.gray;
         public static float fogDensity = 0.01f;
         public static Color ambientLight = Color.gray;
+        public static Rendering.AmbientMode ambientMode = Rendering.AmbientMode.Skybox;
         public static Material skybox;
     }
 

@@ -36,6 +36,7 @@ namespace UnityEngine
                 }
             Time.inFixedTimeStep = true;
             Run(current, "FixedUpdate");
+            Physics.Simulate(Time.fixedDeltaTime);
             Time.inFixedTimeStep = false;
             Run(current, "Update");
             foreach (var mb in current)

@@ -56,6 +56,13 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
+            // A UI object's RectTransform takes the place of its Transform.
+            if (componentType == typeof(RectTransform) && !(transform is RectTransform))
+            {
+                var rt = new RectTransform { gameObject = this };
+                m_components[0] = rt;
+                return rt;
+            }
             var c = (Component)Activator.CreateInstance(componentType, true);
             AttachSilently(c);
             if (c is ParticleSystem && !GetComponent<ParticleSystemRenderer>()) AddComponent<ParticleSystemRenderer>();

@@ -1,6 +1,8 @@
-// Stand-in for Unity's physics queries as plain geometry over the scene's enabled colliders:
-// rays and spheres against boxes, spheres, capsules and the ground's height field, filtered by
-// layer mask and trigger rule. Nothing moves by physics.
+// Stand-in for Unity's physics as plain geometry over the scene's enabled colliders: rays and
+// spheres against boxes, spheres, capsules and the ground's height field, filtered by layer mask
+// and trigger rule. Each fixed step rigidbodies move by their velocity (and gravity), and a body's
+// collider entering a trigger calls OnTriggerEnter on the trigger's behaviours; there is no
+// collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,9 +25,48 @@ namespace UnityEngine
         public Func<float, float, float> heightAt = (x, z) => 0f;
     }
 
+    public class Rigidbody : Component
+    {
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public void Clear() { }
+    }
+
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        private static readonly HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
+
+        // One fixed step: moves the bodies, then reports new trigger contacts.
+        public static void Simulate(float step)
+        {
+            foreach (var body in Object.FindObjectsOfType<Rigidbody>())
+            {
+                if (body.isKinematic) continue;
+                if (body.useGravity) body.linearVelocity += gravity * step;
+                body.position += body.linearVelocity * step;
+            }
+            var colliders = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var trigger in colliders.Where(c => c.isTrigger))
+                foreach (var other in colliders.Where(c => !c.isTrigger && c.attachedRigidbody != null && c.bounds.Intersects(trigger.bounds)))
+                {
+                    now.Add((trigger, other));
+                    if (s_touching.Contains((trigger, other))) continue;
+                    foreach (var mb in trigger.GetComponents<MonoBehaviour>()) mb.CallMessage("OnTriggerEnter", other);
+                }
+            s_touching.Clear();
+            s_touching.UnionWith(now);
+        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

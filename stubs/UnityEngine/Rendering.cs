@@ -65,6 +65,10 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else if (channel == 1) uv2 = uvs.ToArray(); }
+        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs.ToList());
+        public void SetColors(Color[] c) => colors = (Color[])c.Clone();
+        public void MarkDynamic() { }
+        public void RecalculateTangents() => m_tangents = new Vector4[m_vertices.Length];
         public void Clear() { m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_uv = new Vector2[0]; m_submeshes = new List<int[]> { new int[0] }; m_bounds = default; }
 
         public void RecalculateBounds()

@@ -48,12 +48,6 @@ public class Bed : MonoBehaviour
     }
 }
 
-public class BaseAI : MonoBehaviour
-{
-    public bool m_huntPlayer;
-    public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
-}
-
 public class EffectArea : MonoBehaviour
 {
     [System.Flags]
@@ -103,7 +97,9 @@ public class GameCamera : MonoBehaviour
         if (d < range) m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength * (1f - d / range));
     }
 
-    private void LateUpdate() => m_shakeIntensity = Mathf.MoveTowards(m_shakeIntensity, 0f, Time.deltaTime);
+    // Public: a plugin names it (nameof), as against the game's publicized assembly.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void LateUpdate() => m_shakeIntensity = Mathf.MoveTowards(m_shakeIntensity, 0f, Time.deltaTime);
 }
 
 public class AudioMan : MonoBehaviour

@@ -8,6 +8,7 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    [NonSerialized] public ZNetView m_nview;
 
     [Serializable]
     public class ItemData
@@ -32,11 +33,13 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public float m_weight = 1f;
             public PieceTable m_buildPieces;
+            public bool m_teleportable = true;
         }
     }
 
     private void Awake()
     {
+        m_nview = GetComponent<ZNetView>();
         if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game's networking in one process: ZNet as a listen server with its world time
-// and peers, ZRoutedRpc delivering to the target in-process (the host's own id included) through a
+// Stand-in for the game's networking in one process: ZNet as a listen server (or, with m_isServer
+// off, a client of a server peer) with its world time, peers, player list and object database (ZDOMan), ZRoutedRpc delivering to the target in-process (the host's own id included) through a
 // really serialised ZPackage, ZDOID and Vector2i.
 using System;
 using System.Collections.Generic;
@@ -15,6 +15,15 @@ public class ZNet : MonoBehaviour
 
     private static ZNet m_instance;
     public static ZNet instance => m_instance;
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public UserInfo m_userInfo;
+    }
+
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    private ZDOMan m_zdoMan;
 
     // The world this server runs; the host sets it before the world wakes.
     public static string m_worldName = "Dedicated";
@@ -34,6 +43,7 @@ public class ZNet : MonoBehaviour
         m_instance = this;
         World = new World { m_name = m_worldName, m_uid = m_worldUID };
         m_routedRpc = new ZRoutedRpc(IsServer());
+        m_zdoMan = new ZDOMan(m_routedRpc.m_id);
     }
 
     // Start, Update and OnDestroy are public: plugins name them (nameof), as against the game's
@@ -42,7 +52,14 @@ public class ZNet : MonoBehaviour
     public void Start() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() => m_netTime += Time.deltaTime;
+    public void Update()
+    {
+        m_netTime += Time.deltaTime;
+        m_zdoMan.Update(Time.deltaTime);
+        m_players.Clear();
+        m_players.Add(new PlayerInfo { m_name = Player.m_localPlayer ? Player.m_localPlayer.m_name : "", m_userInfo = UserInfo.GetLocalUser() });
+        foreach (var peer in m_peers) m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_userInfo = new UserInfo { m_id = peer.m_socket.GetHostName() } });
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
@@ -51,6 +68,7 @@ public class ZNet : MonoBehaviour
         m_instance = null;
         World = null;
         ZRoutedRpc.instance = null;
+        m_zdoMan.ShutDown();
     }
 
     // A client in a test of what clients do; the host itself is a listen server.
@@ -66,20 +84,27 @@ public class ZNet : MonoBehaviour
     public static ConnectionStatus GetConnectionStatus() => m_instance ? ConnectionStatus.Connected : ConnectionStatus.None;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
+    public ZNetPeer GetServerPeer() => m_peers.FirstOrDefault(p => p.m_server);
     public int GetNrOfPlayers() => m_peers.Count + 1;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;
 
     // A client joins: a peer with its own id; what is routed to it lands in its inbox.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ZNetPeer AddPeer(string hostName, string playerName)
     {
         var peer = new ZNetPeer(new ZSocket(hostName), false) { m_uid = ZRoutedRpc.NewId(), m_playerName = playerName };
         m_peers.Add(peer);
+        m_zdoMan.AddPeer(peer);
         return peer;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        m_zdoMan.RemovePeer(peer);
+    }
 }
 
 public class World
@@ -92,6 +117,15 @@ public interface ISocket
 {
     string GetHostName();
     bool IsConnected();
+}
+
+// A player's platform identity ("Steam_<id>").
+public class UserInfo
+{
+    public static UserInfo s_localUser = new UserInfo { m_id = "Steam_76561190000000001" };
+    public string m_id = "";
+    public string UserId => m_id;
+    public static UserInfo GetLocalUser() => s_localUser;
 }
 
 public class ZSocket : ISocket
@@ -150,7 +184,7 @@ public class ZRoutedRpc
     private void Add(string name, Delegate f) =>
         m_functions[name.GetStableHashCode()] = new KeyValuePair<Delegate, Type[]>(f, f.GetType().GetGenericArguments().Skip(1).ToArray());
 
-    public long GetServerPeerID() => m_id;
+    public long GetServerPeerID() => ZNet.instance && !ZNet.instance.IsServer() ? ZNet.instance.GetServerPeer()?.m_uid ?? 0L : m_id;
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 

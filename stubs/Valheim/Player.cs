@@ -1,6 +1,7 @@
 // Stand-in for the game's characters: Character (walking on the ground, slowed by the water it
-// wades in; health, level, faction, damage with resistances), Humanoid and the local Player with
-// its build pieces, bed, shelter and biome.
+// wades in; health, level, faction, damage with resistances; body, eye, look direction, tamed),
+// Humanoid and the local Player with its build pieces, bed, shelter, biome, teleporting over frames
+// and custom data.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -17,6 +18,10 @@ public class Character : MonoBehaviour
     public HitData.DamageModifiers m_damageModifiers;
     public Transform m_head;
     public ZNetView m_nview;
+    public Transform m_eye;
+    [System.NonSerialized] public Rigidbody m_body;
+    protected Vector3 m_lookDir = Vector3.forward;
+    private bool m_tamed;
     protected int m_level = 1;
     protected static readonly List<Character> s_characters = new List<Character>();
     public CapsuleCollider m_collider;
@@ -29,6 +34,8 @@ public class Character : MonoBehaviour
         s_characters.Add(this);
         m_collider = GetComponent<CapsuleCollider>();
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        m_lookDir = transform.forward;
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -60,7 +67,21 @@ public class Character : MonoBehaviour
 
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_health <= 0f;
-    public bool IsTamed() => false;
+    public bool IsTamed() => m_tamed;
+    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public float GetRadius() => m_collider ? m_collider.radius : 0.5f;
+    public Vector3 GetCenterPoint() => GetComponent<Collider>() is Collider c ? c.bounds.center : transform.position;
+    public Vector3 GetLookDir() => m_lookDir;
+
+    // The body turns to face the flat look direction.
+    public void SetLookDir(Vector3 dir, float transitionTime)
+    {
+        if (dir.sqrMagnitude < 0.0001f) return;
+        m_lookDir = dir.normalized;
+        var flat = Vector3.ProjectOnPlane(dir, Vector3.up);
+        if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat);
+    }
     public bool IsBoss() => m_boss;
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = level;
@@ -88,6 +109,15 @@ public class Player : Humanoid
 
     public PieceTable m_buildPieces;
     private bool m_inBed;
+    public GameObject m_placementGhost;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public bool m_teleporting;
+    public bool m_distantTeleport;
+    public float m_teleportTimer;
+    public float m_teleportCooldown;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot = Quaternion.identity;
+    public float m_maxAirAltitude;
 
     protected override void Awake()
     {
@@ -111,6 +141,60 @@ public class Player : Humanoid
 
     public void SetLocalPlayer() => m_localPlayer = this;
     public override bool IsPlayer() => true;
+    public static bool IsPlacementGhost(GameObject obj) => m_localPlayer && obj && m_localPlayer.m_placementGhost == obj;
+
+    // The player has come into the world (the game's spawn); nothing more happens here.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned(bool spawnValkyrie) { }
+
+    // Starts a teleport; the move happens in UpdateTeleport. Refused while one runs or for 2 s after.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting() || m_teleportCooldown < 2f) return false;
+        m_teleporting = true;
+        m_distantTeleport = distantTeleport;
+        m_teleportTimer = 0f;
+        m_teleportCooldown = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        return true;
+    }
+
+    public bool IsTeleporting() => m_teleporting;
+
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        UpdateTeleport(Time.fixedDeltaTime);
+    }
+
+    // After 2 s the player stands at the target; the teleport ends once the area there is ready
+    // (or after 8 s), on the floor where there is one.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting)
+        {
+            m_teleportCooldown += dt;
+            return;
+        }
+        m_teleportCooldown = 0f;
+        m_teleportTimer += dt;
+        if (m_teleportTimer <= 2f) return;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        if (m_body) m_body.linearVelocity = Vector3.zero;
+        m_maxAirAltitude = transform.position.y;
+        SetLookDir(m_teleportTargetRot * Vector3.forward, 0f);
+        if (m_teleportTimer <= 8f && !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
+        if (ZoneSystem.instance.FindFloor(m_teleportTargetPos, out float height)) transform.position = new Vector3(m_teleportTargetPos.x, height, m_teleportTargetPos.z);
+        m_teleportTimer = 0f;
+        m_teleporting = false;
+        ResetCloth();
+    }
+
+    public void ResetCloth() { }
     public ZDOID GetZDOID() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     private void UpdateAvailablePiecesList()

@@ -5,6 +5,9 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Rendering;
+
+[assembly: InternalsVisibleTo("PortalPreload")]
 
 public class WaterVolume : MonoBehaviour
 {
@@ -29,13 +32,21 @@ public class WaterVolume : MonoBehaviour
     }
 }
 
+// The instances are private in the game: one plugin reads them by reflection, another was built
+// against the game's publicized assembly, hence internal and visible to it.
 public class InstanceRenderer : MonoBehaviour
 {
     public static readonly List<InstanceRenderer> Instances = new List<InstanceRenderer>();
+    public static int s_layer;
 
+    public Mesh m_mesh;
     public Material m_material;
-    private Matrix4x4[] m_instances = new Matrix4x4[128];
-    private int m_instanceCount;
+    public bool m_useLod = true;
+    public bool m_useXZLodDistance = true;
+    public float m_lodMinDistance = 5f, m_lodMaxDistance = 40f;
+    public ShadowCastingMode m_shadowCasting = ShadowCastingMode.Off;
+    internal Matrix4x4[] m_instances = new Matrix4x4[128];
+    internal int m_instanceCount;
     private bool m_dirtyBounds = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

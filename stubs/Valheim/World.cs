@@ -1,6 +1,6 @@
 // Stand-in for the game's world: day, time, weather, light and wind (EnvMan), biomes and ground height (Heightmap,
-// WorldGenerator over a plain region map the host lays out), zones and sea level (ZoneSystem),
-// and the game's text table (Localization).
+// WorldGenerator over a plain region map the host lays out), zones that load around the reference
+// position and sea level (ZoneSystem), and the game's text table (Localization).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,11 +12,15 @@ public class EnvSetup
 {
     public string m_name = "";
     public bool m_isWet;
-    public float m_fogDensityDay = 0.001f, m_fogDensityNight = 0.002f;
-    public Color m_fogColorDay = Color.gray, m_fogColorNight = Color.black;
+    public float m_fogDensityDay = 0.001f, m_fogDensityNight = 0.002f, m_fogDensityMorning = 0.001f, m_fogDensityEvening = 0.001f;
+    public Color m_fogColorDay = Color.gray, m_fogColorNight = Color.black, m_fogColorMorning = Color.gray, m_fogColorEvening = Color.gray;
+    public Color m_fogColorSunDay = Color.gray, m_fogColorSunNight = Color.black, m_fogColorSunMorning = Color.gray, m_fogColorSunEvening = Color.gray;
     public Color m_ambColorDay = Color.gray, m_ambColorNight = Color.black;
-    public Color m_sunColorDay = Color.white;
+    public Color m_sunColorDay = Color.white, m_sunColorNight = Color.black, m_sunColorMorning = Color.white, m_sunColorEvening = Color.white;
+    public float m_sunAngle = 60f;
     public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
+    public float m_rainCloudAlpha, m_cloudOpacityDay = 1f, m_cloudOpacityEvening = 1f, m_cloudOpacityMorning = 1f, m_cloudOpacityNight = 1f;
+    public float m_auroraIntensityDay, m_auroraIntensityEvening, m_auroraIntensityMorning, m_auroraIntensityNight;
     public float m_windMin, m_windMax = 0.5f;
     public float m_cloudOpacity = 0.3f;
     public GameObject m_psystems;
@@ -27,6 +31,7 @@ public class EnvEntry
     public string m_environment = "";
     public EnvSetup m_env;
     public float m_weight = 1f;
+    public bool m_ashlandsOverride, m_deepnorthOverride;
 }
 
 public class BiomeEnvSetup
@@ -35,10 +40,19 @@ public class BiomeEnvSetup
     public List<EnvEntry> m_environments = new List<EnvEntry>();
 }
 
+// The biome at a point and the alternative biomes laid over it.
 public struct BiomeSector
 {
     public Heightmap.Biome m_biome;
+    public List<AltBiome> AltBiomes;
 }
+
+public class AltBiome
+{
+    public string m_forceEnvironment = "";
+}
+
+public enum GlobalKeys { TeleportAll = 30 }
 
 public class EnvMan : MonoBehaviour
 {
@@ -48,6 +62,8 @@ public class EnvMan : MonoBehaviour
     public static readonly int s_sunColor = Shader.PropertyToID("_SunColor");
     public static readonly int s_ambientColor = Shader.PropertyToID("_AmbientColor");
     public static readonly int s_skyboxSunDir = Shader.PropertyToID("_SkyboxSunDir");
+    public static readonly int s_sunDir = Shader.PropertyToID("_SunDir"), s_wet = Shader.PropertyToID("_Wet"),
+        s_auroraIntensity = Shader.PropertyToID("_AuroraIntensity"), s_rain = Shader.PropertyToID("_Rain");
 
     public long m_dayLengthSec = 1200L;
     public double m_totalSeconds;
@@ -62,6 +78,7 @@ public class EnvMan : MonoBehaviour
     public bool m_debugWind;
     public Light m_dirLight;
     public MeshRenderer m_clouds;
+    public float m_sunHorizonTransitionH = 0.08f, m_sunHorizonTransitionL = 0.02f;
     public Color m_sunFogColor = Color.gray;
     public GameObject[] m_currentPSystems;
     private EnvSetup m_currentEnv, m_prevEnv;
@@ -194,6 +211,9 @@ public class Heightmap : MonoBehaviour
         None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64,
         Ocean = 256, Mistlands = 512, All = 895
     }
+
+    // Terrain is never rebuilt here, so nothing is ever queued.
+    public static bool HaveQueuedRebuild(Vector3 point, float radius) => false;
 }
 
 public class WorldGenerator
@@ -204,6 +224,7 @@ public class WorldGenerator
         public Rect Area;
         public Heightmap.Biome Biome;
         public float Height;
+        public List<AltBiome> AltBiomes = new List<AltBiome>();
     }
 
     private static WorldGenerator m_instance;
@@ -219,7 +240,8 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => At(wx, wy)?.Biome ?? DefaultBiome;
     public float GetHeight(float wx, float wy) => At(wx, wy)?.Height ?? DefaultHeight;
-    public BiomeSector GetBiomeSector(Vector3 point, bool registerBiomeSector) => new BiomeSector { m_biome = GetBiome(point) };
+    public BiomeSector GetBiomeSector(Vector3 point, bool registerBiomeSector) =>
+        new BiomeSector { m_biome = GetBiome(point), AltBiomes = At(point.x, point.z)?.AltBiomes ?? new List<AltBiome>() };
     public static bool IsAshlands(float x, float y) => instance.GetBiome(x, y) == Heightmap.Biome.AshLands;
     public static bool IsDeepnorth(float x, float y) => instance.GetBiome(x, y) == Heightmap.Biome.DeepNorth;
 }
@@ -232,12 +254,76 @@ public class ZoneSystem : MonoBehaviour
     public float m_zoneSize = 64f;
     public float m_waterLevel = 30f;
     public HashSet<string> m_globalKeys = new HashSet<string>();
+    // Zones within this many zones of the reference position are loaded; distant objects reach one ring further.
+    public int m_activeArea = 1;
+    public int m_activeDistantArea = 2;
+    // Made once in each loaded zone (its spawn system).
+    public GameObject m_zoneCtrlPrefab;
+    public readonly Dictionary<Vector2s, ZoneData> m_zones = new Dictionary<Vector2s, ZoneData>();
+
+    public class ZoneData
+    {
+        public GameObject m_root;
+    }
+
+    public struct SectorIndex : IEquatable<SectorIndex>
+    {
+        public readonly Vector2s m_sector;
+        public SectorIndex(Vector2s sector) { m_sector = sector; }
+        public bool Equals(SectorIndex o) => m_sector == o.m_sector;
+        public override bool Equals(object o) => o is SectorIndex s && Equals(s);
+        public override int GetHashCode() => m_sector.GetHashCode();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => m_instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
+
+    // Loads one missing zone around the reference position a frame and unloads those out of the active area.
+    private void Update()
+    {
+        if (!ZNet.instance || !ZNetScene.instance) return;
+        var refPos = ZNet.instance.GetReferencePosition();
+        CreateLocalZones(refPos);
+        foreach (var zone in m_zones.Keys.ToList())
+        {
+            if (ZNetScene.instance.InActiveArea(GetZonePos(zone), refPos)) continue;
+            if (m_zones[zone].m_root) Destroy(m_zones[zone].m_root);
+            m_zones.Remove(zone);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CreateLocalZones(Vector3 refPoint)
+    {
+        var center = GetZone(refPoint);
+        if (PokeLocalZone(center)) return true;
+        for (int y = -m_activeArea; y <= m_activeArea; y++)
+            for (int x = -m_activeArea; x <= m_activeArea; x++)
+                if (PokeLocalZone(new Vector2s(center.x + x, center.y + y))) return true;
+        return false;
+    }
+
+    // Loads the zone if it is not: true when it did.
+    public bool PokeLocalZone(Vector2s zoneID)
+    {
+        if (m_zones.ContainsKey(zoneID)) return false;
+        m_zones[zoneID] = new ZoneData { m_root = m_zoneCtrlPrefab ? Instantiate(m_zoneCtrlPrefab, GetZonePos(zoneID), Quaternion.identity) : null };
+        return true;
+    }
+
+    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
+    public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
+    public bool IsZoneReadyForType(Vector2s zoneID, ZDO.ObjectType type) => IsZoneLoaded(zoneID);
+
+    // The ground under a point, found only where its zone is loaded.
+    public bool FindFloor(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return IsZoneLoaded(p);
+    }
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
     public bool GetGroundHeight(Vector3 p, out float height)
@@ -246,10 +332,11 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    public static Vector2i GetZone(Vector3 point) =>
-        new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
+    public static Vector2s GetZone(Vector3 point) =>
+        new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
 
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
 }
