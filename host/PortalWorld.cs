@@ -1,7 +1,7 @@
-// The portal part of the world: the wood portal, creatures, an arrow, a tree and the zones' spawn
-// system as prefabs; items that can be thrown (metals refused by portals); a linked pair of portals
-// (one 8 m in front of the player, one far away, trees beside it); the player's eye, body and
-// profile data; the map and the grass.
+// The portal part of the world: the wood portal, creatures, an arrow, a tree, the zones' spawn
+// system as prefabs and the game's ForceField material; items that can be thrown (metals refused
+// by portals); a linked pair of portals (one 8 m in front of the player facing it, one far away
+// facing east, trees beside it); the player's eye, body and profile data; the map and the grass.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,6 +58,8 @@ namespace Host
             new GameObject("trail", typeof(TrailRenderer)).transform.SetParent(arrow.transform, false);
             Part(Prefab("Oak1", ZDO.ObjectType.Solid), "oak", new Vector3(0f, 5f, 0f), new Vector3(0.8f, 10f, 0.8f));
 
+            var forceField = new Material(Shader.Find("Custom/Distortion")) { name = "ForceField" };
+            forceField.SetFloat("_RefractionIntensity", 0.5f);
             s_zoneCtrl = new GameObject("_ZoneCtrl");
             s_zoneCtrl.transform.SetParent(s_root, false);
             s_zoneCtrl.AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData
@@ -129,7 +131,7 @@ namespace Host
             player.OnSpawned(false);
 
             Place("portal_wood", NearPortal, Quaternion.Euler(0f, 180f, 0f)).Set(ZDOVars.s_tag, "home");
-            Place("portal_wood", FarPortal, Quaternion.identity).Set(ZDOVars.s_tag, "home");
+            Place("portal_wood", FarPortal, Quaternion.Euler(0f, 90f, 0f)).Set(ZDOVars.s_tag, "home");
             for (int i = 0; i < 5; i++) Place("Oak1", FarPortal + Quaternion.Euler(0f, 72f * i, 0f) * new Vector3(0f, 0f, 12f), Quaternion.identity);
             Game.ConnectPortals();
         }

@@ -129,19 +129,23 @@ public class ZDOMan
     private readonly List<ZDO> m_tempNearObjects = new List<ZDO>();
     private float m_releaseTimer;
 
-    // What one remote peer has been sent: object id and the data revision it got.
+    // What one remote peer has been sent (object id and the data revision it got), and the objects
+    // it is told to drop with the next send.
     public class ZDOPeer
     {
         public ZNetPeer m_peer;
         public readonly Dictionary<ZDOID, uint> m_zdos = new Dictionary<ZDOID, uint>();
+        public readonly HashSet<ZDOID> m_invalidSector = new HashSet<ZDOID>();
 
         public bool ShouldSend(ZDO zdo) => !m_zdos.TryGetValue(zdo.m_uid, out uint rev) || zdo.DataRevision > rev;
 
-        // An object that moved out of this peer's area is forgotten, so the client drops it.
+        // An object of another owner that moved out of this peer's area is dropped by the client.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ZDOSectorInvalidated(ZDO zdo)
         {
-            if (!ZDOMan.instance.IsInPeerActiveArea(zdo.GetPosition(), m_peer.m_uid)) m_zdos.Remove(zdo.m_uid);
+            if (zdo.GetOwner() == m_peer.m_uid || !m_zdos.ContainsKey(zdo.m_uid) || ZNetScene.instance.InActiveArea(zdo.GetPosition(), m_peer.m_refPos)) return;
+            m_zdos.Remove(zdo.m_uid);
+            m_invalidSector.Add(zdo.m_uid);
         }
     }
 
@@ -260,6 +264,7 @@ public class ZDOMan
             m_tempToSync.Clear();
             CreateSyncList(peer, m_tempToSync);
             foreach (var zdo in m_tempToSync) peer.m_zdos[zdo.m_uid] = zdo.DataRevision;
+            peer.m_invalidSector.Clear();
         }
         if ((m_releaseTimer += dt) < 2f || !ZNet.instance || !ZoneSystem.instance) return;
         m_releaseTimer = 0f;

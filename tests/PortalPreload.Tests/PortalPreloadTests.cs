@@ -1,0 +1,224 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace PortalPreload.Tests
+{
+    public class PortalPreloadTests
+    {
+        private class Near2 : IEqualityComparer<(float, float)>
+        {
+            public bool Equals((float, float) a, (float, float) b) => Mathf.Abs(a.Item1 - b.Item1) < 1e-3f && Mathf.Abs(a.Item2 - b.Item2) < 1e-3f;
+            public int GetHashCode((float, float) o) => 0;
+        }
+
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        private static Player P => Player.m_localPlayer;
+        private static readonly Vector3 Near = PortalWorld.NearPortal, Far = PortalWorld.FarPortal;
+        private static readonly Vector2s FarZone = ZoneSystem.GetZone(PortalWorld.FarPortal);
+
+        // Each test starts at the spawn, facing the near portal, with its far side preloaded.
+        public PortalPreloadTests()
+        {
+            TestHost.Ensure();
+            GameHost.Run("goto 0 0");
+            P.SetLookDir(Vector3.forward, 0f);
+            FrameLoop.Run(2f);
+        }
+
+        private static object Field(string type, string name, object target = null) =>
+            typeof(PortalPreloadPlugin).Assembly.GetType("PortalPreload." + type).GetField(name, All).GetValue(target);
+        private static IList Destinations => (IList)Field("PortalPreloadPlugin", "CachedDestinations");
+        private static HashSet<Vector2s> Protected => (HashSet<Vector2s>)Field("PortalPreloadPlugin", "ProtectedZones");
+        private static ConfigEntryBase Cfg(string section, string key) => Chainloader.PluginInfos["Renberex.PortalPreload"].Instance.Config[section, key];
+        private static bool Loaded(int dx, int dy) => ZoneSystem.instance.IsZoneLoaded(new Vector2s(FarZone.x + dx, FarZone.y + dy));
+        private static ZDO PortalAt(Vector3 pos) => ZDOMan.instance.GetPortals().Values.SelectMany(l => l).Single(z => z.GetPosition() == pos);
+        private static T At<T>(Vector3 pos) where T : Component => Object.FindObjectsOfType<T>().FirstOrDefault(c => Vector3.Distance(c.transform.position, pos) < 0.5f);
+        private static PortalPreview Preview(Vector3 pos) => At<PortalPreview>(pos);
+        private static MeshRenderer Plane(Vector3 pos) => Preview(pos).GetComponentsInChildren<MeshRenderer>(true).Single(r => r.name == "PortalPreviewPlane");
+
+        private static void With(string section, string key, object value, Action body)
+        {
+            var entry = Cfg(section, key);
+            var old = entry.BoxedValue;
+            entry.BoxedValue = value;
+            try { body(); }
+            finally { entry.BoxedValue = old; }
+        }
+
+        private static float Land()
+        {
+            float t = 0f;
+            for (; P.IsTeleporting() && t < 12f; t += 0.02f) FrameLoop.Step();
+            return t;
+        }
+
+        // ---- one test a job ----
+
+        [Fact]
+        public void Destinations_TheFarSideOfANearPortalIsPreloadedAndLeavingStopsIt()
+        {
+            // 8 m from the portal: ring 2 (MaxZoneRadius 2), the far portal and its trees are there.
+            Assert.True(Loaded(0, 0) && Loaded(2, -2) && Loaded(-2, 2));
+            Assert.False(Loaded(3, 0));
+            Assert.Equal(6, ZNetScene.instance.m_instances.Keys.Count(z => Vector3.Distance(z.GetPosition(), Far) < 40f));
+            GameHost.Run("goto 0 -30");
+            FrameLoop.Run(0.5f);
+            Assert.Empty(Destinations);
+            Assert.False(Loaded(0, 0));
+        }
+
+        [Fact]
+        public void ServerStreaming_AClientsDestinationsAreSyncedKeptAndForgottenWhenItLeaves()
+        {
+            // As a client: the destinations go to the server.
+            var server = ZNet.instance.AddPeer("Steam_9", "Server");
+            server.m_server = true;
+            ZNet.instance.m_isServer = false;
+            try
+            {
+                With("General", "EnablePreloading", PortalPreloadPlugin.Toggle.Off, () => FrameLoop.Run(0.3f));
+                FrameLoop.Run(0.3f);
+            }
+            finally
+            {
+                ZNet.instance.m_isServer = true;
+                ZNet.instance.Disconnect(server);
+            }
+            var sent = server.m_received.Where(r => r.Key == "PortalPreload_Destinations").Select(r => r.Value.ReadPackage()).ToList();
+            Assert.Equal(0, sent[0].ReadInt());
+            Assert.Equal((1, Far, 1), (sent[1].ReadInt(), sent[1].ReadVector3(), sent[1].ReadInt()));
+
+            // As the server, not preloading itself: a client far from the portal asks for it.
+            var client = ZNet.instance.AddPeer("Steam_2", "Friend");
+            client.m_refPos = new Vector3(300f, 32f, 100f);
+            try
+            {
+                With("General", "EnablePreloading", PortalPreloadPlugin.Toggle.Off, () =>
+                {
+                    var synced = ZDOMan.instance.GetPeer(client.m_uid);
+                    FrameLoop.Run(0.3f);
+                    Assert.DoesNotContain(PortalAt(Far).m_uid, synced.m_zdos.Keys);
+                    var pkg = new ZPackage();
+                    pkg.Write(1);
+                    pkg.Write(Far);
+                    pkg.Write(1);
+                    ZRoutedRpc.instance.Receive(client.m_uid, "PortalPreload_Destinations", pkg);
+                    FrameLoop.Step();
+                    Assert.Contains(PortalAt(Far).m_uid, synced.m_zdos.Keys);
+                    // A tree moving within the square stays with the client; one leaving it is dropped.
+                    var objects = new List<ZDO>();
+                    ZDOMan.instance.FindObjects(FarZone, objects, null);
+                    var tree = objects.First(z => z.GetPrefab() == "Oak1".GetStableHashCode());
+                    var at = tree.GetPosition();
+                    tree.SetPosition(at + new Vector3(64f, 0f, 0f));
+                    Assert.Contains(tree.m_uid, synced.m_zdos.Keys);
+                    tree.SetPosition(at + new Vector3(256f, 0f, 0f));
+                    Assert.Contains(tree.m_uid, synced.m_invalidSector);
+                    tree.SetPosition(at);
+                });
+            }
+            finally { ZNet.instance.Disconnect(client); }
+            Assert.Empty((IDictionary)Field("ServerDestinationSync", "_peers"));
+        }
+
+        [Fact]
+        public void KeepingZonesLive_DestinationObjectsCountAsActiveAndAreCreated()
+        {
+            var far = PortalAt(Far);
+            Assert.True(ZNetScene.instance.InActiveArea(Far + new Vector3(100f, 0f, 100f), P.transform.position));
+            Assert.False(ZNetScene.instance.OutsideActiveArea(Far, ZoneSystem.GetZone(P.transform.position)));
+            Assert.True(ZNetScene.instance.m_instances.ContainsKey(far));
+            Assert.NotNull(Preview(Far));
+        }
+
+        [Fact]
+        public void Ownership_AClientsDestinationObjectsGoToIt()
+        {
+            var client = ZNet.instance.AddPeer("Steam_3", "Friend");
+            client.m_refPos = new Vector3(300f, 32f, 100f);
+            try
+            {
+                With("General", "EnablePreloading", PortalPreloadPlugin.Toggle.Off, () =>
+                {
+                    FrameLoop.Run(0.3f);
+                    var pkg = new ZPackage();
+                    pkg.Write(1);
+                    pkg.Write(Far);
+                    pkg.Write(1);
+                    ZRoutedRpc.instance.Receive(client.m_uid, "PortalPreload_Destinations", pkg);
+                    FrameLoop.Run(2.1f);
+                    Assert.Equal(client.m_uid, PortalAt(Far).GetOwner());
+                    Assert.True(ZDOMan.instance.IsInPeerActiveArea(Far, client.m_uid));
+                });
+            }
+            finally { ZNet.instance.Disconnect(client); }
+        }
+
+        [Fact]
+        public void Spawning_AnEmptyDestinationZoneSpawnsAroundThePortal()
+        {
+            Func<Character> deer = () => Character.GetAllCharacters().FirstOrDefault(c => c.m_name == "Deer" && Utils.DistanceXZ(c.transform.position, Far) < 100f);
+            for (int i = 0; i < 500 && !deer(); i++) FrameLoop.Step();
+            Assert.InRange(Utils.DistanceXZ(deer().transform.position, Far), 40f, 80f);
+        }
+
+        [Fact]
+        public void TagSet_SettingTheTagOfALinkedPortalProtectsTheFarZones()
+        {
+            Protected.Clear();
+            GameHost.Run("tag home");
+            FrameLoop.Run(2.1f);
+            Assert.Equal(121, Protected.Count);
+            Assert.Contains(new Vector2s(FarZone.x + 5, FarZone.y - 5), Protected);
+            Protected.Clear();
+        }
+
+        [Fact]
+        public void FasterTeleport_APreloadedDestinationIsReachedAtOnceAndItsLandingKeptFor5s()
+        {
+            var exit = Far + Vector3.right + Vector3.up;
+            Assert.True(P.TeleportTo(exit, Quaternion.Euler(0f, 90f, 0f), true));
+            Assert.Equal(0.02f, Land(), 3);
+            Assert.True(Vector3.Distance(exit, P.transform.position) < 0.01f);
+            Assert.Contains(Destinations.Cast<object>(), d => (int)d.GetType().GetField("ZoneRadius").GetValue(d) == 3);
+            FrameLoop.Run(5.1f);
+            Assert.Single(Destinations);
+        }
+
+        [Fact]
+        public void Preview_TheNearPortalShowsItsFarSide()
+        {
+            var plane = Plane(Near);
+            var rt = (RenderTexture)plane.sharedMaterial.mainTexture;
+            Assert.True(plane.enabled);
+            Assert.Equal((384, 384), (rt.width, rt.height));
+            Assert.False(Preview(Near).GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Black_suck").enabled);
+            var cam = GameObject.Find("PortalPreviewCamera").GetComponent<Camera>();
+            Assert.Same(rt, cam.targetTexture);
+            // The view's eye stands as far before the far portal as the player's before the near one.
+            Assert.Equal(Vector3.Distance(Camera.main.transform.position, plane.transform.position),
+                Vector3.Distance(cam.transform.position, Plane(Far).transform.position), 3);
+        }
+
+        [Fact]
+        public void Traversal_AThrownItemComesOutOfTheFarPortalTurned()
+        {
+            GameHost.Run("goto 0 5");
+            var output = GameHost.Run("drop Wood 8").Single();
+            var wood = Object.FindObjectsOfType<ItemDrop>().Single(i => i.name == "Wood(Clone)");
+            Assert.True(Utils.DistanceXZ(wood.transform.position, Far) < 10f, output);
+            var v = wood.GetComponent<Rigidbody>().linearVelocity;
+            Assert.Equal((8f, 0f), (v.x, v.z), new Near2());
+            ZNetScene.instance.Destroy(wood.gameObject);
+        }
+    }
+}
