@@ -46,8 +46,8 @@ namespace Host
             BepInEx.Paths.SetExecutablePath(Path.Combine(options.Root, "valheim.x86_64"));
             Content.Create(options.Without);
             NaturalWorld.Create(options.Without);
-            PortalWorld.Create();
             WorldMap.Lay();
+            PortalWorld.Create();
             var console = new GameObject("Console");
             console.AddComponent<global::Console>();
             Verbs.Register();

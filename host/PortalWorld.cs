@@ -20,6 +20,8 @@ namespace Host
 
         public static void Create()
         {
+            // A black forest (misty, with deer) around the far portal.
+            WorldGenerator.Regions.Add(new WorldGenerator.Region { Area = new Rect(FarPortal.x - 160f, FarPortal.z - 160f, 320f, 320f), Biome = Heightmap.Biome.BlackForest, Height = 32f });
             s_root = new GameObject("_PortalPrefabs").transform;
             s_root.gameObject.SetActive(false);
             s_cube = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
@@ -64,7 +66,7 @@ namespace Host
             s_zoneCtrl.transform.SetParent(s_root, false);
             s_zoneCtrl.AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData
             {
-                m_prefab = Content.NetPrefabs.Find(p => p.name == "Deer"), m_biome = Heightmap.Biome.Meadows, m_maxSpawned = 2, m_spawnRadiusMin = 40f, m_spawnRadiusMax = 80f
+                m_prefab = Content.NetPrefabs.Find(p => p.name == "Deer"), m_biome = Heightmap.Biome.BlackForest, m_maxSpawned = 2, m_spawnRadiusMin = 40f, m_spawnRadiusMax = 80f
             });
         }
 
@@ -108,6 +110,8 @@ namespace Host
             var world = GameHost.World;
             world.AddComponent<Game>();
             world.GetComponent<ZoneSystem>().m_zoneCtrlPrefab = s_zoneCtrl;
+            var env = world.GetComponent<EnvMan>();
+            env.m_biomes.Add(new BiomeEnvSetup { m_biome = Heightmap.Biome.BlackForest, m_environments = { new EnvEntry { m_environment = "Misty", m_env = env.GetEnv("Misty") } } });
             var canvas = new GameObject("Minimap", typeof(RectTransform), typeof(Canvas), typeof(Minimap));
             canvas.transform.SetParent(world.transform, false);
             canvas.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);

@@ -287,10 +287,12 @@ public class ZDOMan
     }
 }
 
-// A scene object's link to its ZDO: the ZDO it was created for, or a new one.
+// A scene object's link to its ZDO: the ZDO it was created for, or a new one. An object destroyed
+// in play takes its ZDO with it; one unloaded by ZNetScene leaves it to come back.
 public class ZNetView : MonoBehaviour
 {
     public static ZDO m_initZDO;
+    internal bool m_unloaded;
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
@@ -314,6 +316,7 @@ public class ZNetView : MonoBehaviour
     private void OnDestroy()
     {
         if (m_zdo != null && ZNetScene.instance && ZNetScene.instance.m_instances.TryGetValue(m_zdo, out var v) && v == this) ZNetScene.instance.m_instances.Remove(m_zdo);
+        if (!m_unloaded && m_zdo != null && m_zdo.IsValid()) ZDOMan.instance.DestroyZDO(m_zdo);
         m_zdo = null;
     }
 

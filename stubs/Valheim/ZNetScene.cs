@@ -28,7 +28,15 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
+        foreach (var nview in m_instances.Values) Unload(nview);
         if (s_instance == this) s_instance = null;
+    }
+
+    private static void Unload(ZNetView nview)
+    {
+        if (!nview) return;
+        nview.m_unloaded = true;
+        Object.Destroy(nview.gameObject);
     }
 
     private void Update()
@@ -53,7 +61,7 @@ public class ZNetScene : MonoBehaviour
         {
             if (!pair.Value) { m_instances.Remove(pair.Key); continue; }
             if (pair.Key.IsOwner()) pair.Key.SetPosition(pair.Value.transform.position);
-            if (!pair.Key.IsValid() || (HasPrefab(pair.Key.GetPrefab()) && OutsideActiveArea(pair.Value.transform.position, zone))) Object.Destroy(pair.Value.gameObject);
+            if (!pair.Key.IsValid() || (HasPrefab(pair.Key.GetPrefab()) && OutsideActiveArea(pair.Value.transform.position, zone))) Unload(pair.Value);
         }
     }
 
