@@ -220,5 +220,189 @@ namespace PortalPreload.Tests
             Assert.Equal((8f, 0f), (v.x, v.z), new Near2());
             ZNetScene.instance.Destroy(wood.gameObject);
         }
+
+        [Fact]
+        public void TargetPortal_ThePortalRemembersWhereThePlayerWentAndItsMapCardShowsTheHoveredPin()
+        {
+            var far = PortalAt(Far);
+            try
+            {
+                GameHost.Run("tag near");
+                far.Set(ZDOVars.s_tag, "far");
+                FrameLoop.Run(1.1f);
+                GameHost.Run("walk 3");
+                Assert.True(global::TargetPortal.Map.Teleporting);
+                Assert.Contains(GameHost.Run("hover 600 -400"), l => l.StartsWith("card 'far' showing a "));
+                GameHost.Run("click");
+                Assert.True(Utils.DistanceXZ(P.transform.position, Far) < 2f);
+                var key = "PortalPreload Targets " + ZNet.instance.GetWorldUID();
+                Assert.Equal(2, P.m_customData[key].Split(';').Length);
+                GameHost.Run("goto 0 0");
+                P.SetLookDir(Vector3.forward, 0f);
+                FrameLoop.Run(5.5f);
+                Assert.True(Loaded(0, 0));
+                // A private portal of someone else is not previewed.
+                far.Set("TargetPortal PortalMode", 1);
+                far.Set("TargetPortal PortalOwnerId", "123");
+                FrameLoop.Run(1.5f);
+                Assert.False(Loaded(0, 0));
+            }
+            finally
+            {
+                far.Set("TargetPortal PortalMode", 0);
+                far.Set(ZDOVars.s_tag, "home");
+                GameHost.Run("tag home");
+                Game.ConnectPortals();
+            }
+        }
+
+        [Fact]
+        public void TargetPortal_WithoutItAPortalTeleportsAtOnce()
+        {
+            string output = TestHost.RunHost("walk 3\n", "--without", "TargetPortal");
+            Assert.DoesNotContain("TargetPortal found", output);
+            Assert.Contains("walked into a portal: teleported to (601, 33, -400) in 0.02 s", output);
+        }
+
+        [Fact]
+        public void LeavingTheWorld_ClearsAllState()
+        {
+            GameHost.Run("tag home");
+            FrameLoop.Run(2.1f);
+            GameHost.Run("logout");
+            FrameLoop.Step();
+            Assert.Empty(Destinations);
+            Assert.Empty(Protected);
+            Assert.Null(GameObject.Find("PortalPreviewCamera"));
+            Assert.DoesNotContain(Object.FindObjectsOfType<PortalPreview>(), p => p);
+            GameHost.Run("login");
+        }
+
+        // ---- the rules the jobs rest on ----
+
+        [Fact]
+        public void Destinations_TheBestRankedPortalsWinAndLookingMatters()
+        {
+            var pair = new[] { ZDOMan.instance.CreateNewZDO(new Vector3(-10f, 32f, 0f), "portal_wood".GetStableHashCode()), ZDOMan.instance.CreateNewZDO(new Vector3(300f, 32f, -700f), "portal_wood".GetStableHashCode()) };
+            foreach (var z in pair) { z.Type = ZDO.ObjectType.Solid; z.Set(ZDOVars.s_tag, "side"); }
+            Game.ConnectPortals();
+            try
+            {
+                With("Preloading", "MaxPreloadedPortals", 1, () =>
+                {
+                    FrameLoop.Run(1f);
+                    Assert.True(Loaded(0, 0));
+                    Assert.False(ZoneSystem.instance.IsZoneLoaded(new Vector3(300f, 32f, -700f)));
+                    P.SetLookDir(Vector3.left, 0f);
+                    FrameLoop.Run(4f);
+                    Assert.False(Loaded(0, 0));
+                    Assert.True(ZoneSystem.instance.IsZoneLoaded(new Vector3(300f, 32f, -700f)));
+                });
+                With("General", "EnablePreloading", PortalPreloadPlugin.Toggle.Off, () =>
+                {
+                    FrameLoop.Run(0.3f);
+                    Assert.Empty(Destinations);
+                });
+            }
+            finally { foreach (var z in pair) if (ZNetScene.instance.m_instances.TryGetValue(z, out var v)) ZNetScene.instance.Destroy(v.gameObject); else ZDOMan.instance.DestroyZDO(z); }
+        }
+
+        [Fact]
+        public void Traversal_ProjectilesAndTamesGoThroughRefusedItemsAndHostileCreaturesDoNot()
+        {
+            GameHost.Run("goto 0 4");
+            var shot = GameHost.Run("shoot 40").Single();
+            Assert.True(Utils.DistanceXZ(Object.FindObjectsOfType<Projectile>().Last().transform.position, Far) < 20f, shot);
+            GameHost.Run("drop Copper 8");
+            var copper = Object.FindObjectsOfType<ItemDrop>().Single(i => i.name == "Copper(Clone)");
+            Assert.True(copper.transform.position.z > Near.z && Utils.DistanceXZ(copper.transform.position, Near) < 10f);
+            ZNetScene.instance.Destroy(copper.gameObject);
+
+            // A tame following the player behind the portal goes through; a wild wolf does not.
+            foreach (bool tamed in new[] { true, false })
+            {
+                GameHost.Run("goto 0 0");
+                GameHost.Run("spawn Wolf");
+                var wolf = Character.GetAllCharacters().Single(c => c.m_name == "Wolf");
+                try
+                {
+                    wolf.SetTamed(tamed);
+                    wolf.GetBaseAI().m_follow = P.gameObject;
+                    GameHost.Run("goto 0 12");
+                    FrameLoop.Run(4f);
+                    Assert.Equal(tamed, Utils.DistanceXZ(wolf.transform.position, Far) < 10f);
+                    if (tamed) Assert.Equal(Far.x + 0.45f, wolf.GetBaseAI().m_spawnPoint.x, 1);
+                }
+                finally { ZNetScene.instance.Destroy(wolf.gameObject); }
+            }
+        }
+
+        [Fact]
+        public void ServerSync_TheServersTraversalValuesWinOnAClient()
+        {
+            var items = Cfg("Traversal", "Items");
+            var server = ZNet.instance.AddPeer("Steam_8", "Server");
+            server.m_server = true;
+            ZNet.instance.m_isServer = false;
+            try
+            {
+                var pkg = new ZPackage();
+                pkg.Write(false);
+                pkg.Write(1);
+                pkg.Write("Traversal");
+                pkg.Write("Items");
+                pkg.Write("Off");
+                ZRoutedRpc.instance.Receive(server.m_uid, "Renberex.PortalPreload ConfigSync", pkg);
+                Assert.Equal(PortalPreloadPlugin.Toggle.Off, items.BoxedValue);
+                items.BoxedValue = PortalPreloadPlugin.Toggle.On;
+                Assert.Equal(PortalPreloadPlugin.Toggle.Off, items.BoxedValue);
+            }
+            finally
+            {
+                ZNet.instance.m_isServer = true;
+                ZNet.instance.Disconnect(server);
+                items.BoxedValue = PortalPreloadPlugin.Toggle.On;
+            }
+        }
+
+        [Fact]
+        public void Preview_SizeFollowsResolutionSettingsAndFrameRateAndIsFreedWhenHidden()
+        {
+            int Size() => ((RenderTexture)Plane(Near).sharedMaterial.mainTexture).width;
+            With("Preview", "ResolutionScale", 2f, () => { FrameLoop.Run(0.2f); Assert.Equal(768, Size()); });
+            With("Preview", "MaxResolution", 256, () => { FrameLoop.Run(0.2f); Assert.Equal(256, Size()); });
+            With("Preview", "AdaptiveTargetFPS", 100, () => { FrameLoop.Run(1.5f); Assert.Equal(256, Size()); });
+            // 0 turns the adaptive quality off: full size again.
+            With("Preview", "AdaptiveTargetFPS", 0, () => FrameLoop.Run(0.2f));
+            FrameLoop.Run(0.2f);
+            Assert.Equal(384, Size());
+            GameHost.Run("turn");
+            FrameLoop.Run(5.2f);
+            Assert.False(Plane(Near).enabled);
+            Assert.Null(Plane(Near).sharedMaterial.mainTexture);
+            Assert.True(Preview(Near).GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Black_suck").enabled);
+        }
+
+        [Fact]
+        public void Preview_StylesRevealsAndTheDestinationsGrassAndWeather()
+        {
+            var mesh = Plane(Near).GetComponent<MeshFilter>().sharedMesh;
+            var baseUv = mesh.uv;
+            With("Preview", "Style", PortalPreloadPlugin.ViewStyle.Wavy, () => { FrameLoop.Step(); Assert.NotEqual(baseUv, mesh.uv); });
+            FrameLoop.Step();
+            Assert.Equal(baseUv, mesh.uv);
+            With("Preview", "Style", PortalPreloadPlugin.ViewStyle.Shield, () => { FrameLoop.Step(); Assert.True(Plane(Near).GetComponentsInChildren<MeshRenderer>().Any(r => r.name == "PortalPreviewLens")); });
+            With("Preview", "Reveal", PortalPreloadPlugin.RevealStyle.Fade, () =>
+            {
+                GameHost.Run("turn");
+                GameHost.Run("turn");
+                FrameLoop.Step();
+                // Two frames shown: 4 x 0.02 each.
+                Assert.Equal(0.16f, Plane(Near).sharedMaterial.color.a, 3);
+            });
+            Assert.Contains(ClutterSystem.instance.m_patches.Values, p => Utils.DistanceXZ(p.center, Far) < 10f);
+            var env = typeof(PortalPreloadPlugin).Assembly.GetType("PortalPreload.DestinationEnvironment").GetMethod("For", All);
+            Assert.Equal("Misty", ((EnvSetup)env.Invoke(null, new object[] { Far })).m_name);
+        }
     }
 }
