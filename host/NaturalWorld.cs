@@ -88,18 +88,21 @@ namespace Host
             Part("bed", world.transform, Hut + Vector3.up * 0.3f, "piece").AddComponent<Bed>();
 
             // Trees north-west of the spawn.
-            var trunk = ZNetScene.instance.GetPrefab("Beech_log");
-            foreach (var p in new[] { new Vector3(-20f, 32f, 15f), new Vector3(-24f, 32f, 22f), new Vector3(-14f, 32f, 26f) })
-            {
-                var tree = Part("Beech1", world.transform, p, "static_solid");
-                var col = tree.AddComponent<CapsuleCollider>();
-                col.height = 10f;
-                col.center = Vector3.up * 5f;
-                tree.AddComponent<ZNetView>();
-                var t = tree.AddComponent<TreeBase>();
-                t.m_health = 60f;
-                t.m_trunkPrefab = trunk;
-            }
+            foreach (var p in new[] { new Vector3(-20f, 32f, 15f), new Vector3(-24f, 32f, 22f), new Vector3(-14f, 32f, 26f) }) Tree(p);
+        }
+
+        // A beech that falls into a log.
+        public static TreeBase Tree(Vector3 position)
+        {
+            var tree = Part("Beech1", GameHost.World.transform, position, "static_solid");
+            var col = tree.AddComponent<CapsuleCollider>();
+            col.height = 10f;
+            col.center = Vector3.up * 5f;
+            tree.AddComponent<ZNetView>();
+            var t = tree.AddComponent<TreeBase>();
+            t.m_health = 60f;
+            t.m_trunkPrefab = ZNetScene.instance.GetPrefab("Beech_log");
+            return t;
         }
 
         private static GameObject Part(string name, Transform parent, Vector3 position, string layer)

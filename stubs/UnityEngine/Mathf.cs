@@ -279,7 +279,6 @@ namespace UnityEngine
             {
                 uint t = (uint)s_state.s0;
                 t ^= t << 11;
-                t ^= t >> 8;
                 s_state.s0 = s_state.s1;
                 s_state.s1 = s_state.s2;
                 s_state.s2 = s_state.s3;

@@ -31,6 +31,7 @@ namespace NaturalForces.Tests
         public static void Reset()
         {
             Run("nf stop");
+            Run("nf music off");
             Run("stopevent");
             foreach (var c in Character.GetAllCharacters().ToList()) if (!c.IsPlayer()) Object.DestroyImmediate(c.gameObject);
             Player.m_localPlayer.m_health = 100f;
