@@ -348,7 +348,7 @@ namespace NaturalForces.Tests
                 Nf("start bloodmoon");
                 Nf("phase C");
                 Run("spawn Greydwarf");
-                var greydwarf = Character.GetAllCharacters().Single(c => !c.IsPlayer());
+                var greydwarf = Character.GetAllCharacters().Single(c => c.name.StartsWith("Greydwarf"));
                 Run("wait 7");
                 Assert.Equal(2, greydwarf.GetLevel());
                 Nf("phase D");
