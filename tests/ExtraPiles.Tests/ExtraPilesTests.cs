@@ -34,7 +34,7 @@ namespace ExtraPiles.Tests
         [Fact]
         public void J1_J3_MissingPrefabsSkipOnePileOrTheSwampMaterial()
         {
-            string output = TestHost.RunHost("--without", "Tin", "--without", "SwampTree1_log");
+            string output = TestHost.RunHost("", "--without", "Tin", "--without", "SwampTree1_log");
             Assert.Contains("[ExtraPiles] skipped Tin: prefab not found", output);
             Assert.Contains("[ExtraPiles] created 10 dynamic piles", output);
             Assert.Contains("[ExtraPiles] Uralte Rinde: no swamp tree material found, using mossy tint", output);

@@ -7,7 +7,7 @@ using NaturalForces.Core;
 using NaturalForces.Hazards;
 using UnityEngine;
 using Xunit;
-using static NaturalForces.Tests.TestHost;
+using static TestHost;
 
 namespace NaturalForces.Tests
 {
