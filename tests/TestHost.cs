@@ -15,6 +15,8 @@ internal static partial class TestHost
     static TestHost()
     {
         Logger.Listeners.Add(new Capture());
+        // The same random draws in every run, so a result does not depend on the run.
+        UnityEngine.Random.InitState(20261215);
         GameHost.Start(new HostOptions { Root = NewRoot() });
         Started();
     }
