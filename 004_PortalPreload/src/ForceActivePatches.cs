@@ -52,13 +52,13 @@ public class ForceActivePatches
         var destinations = PortalPreloadPlugin.CachedDestinations;
         if (destinations.Length == 0) return;
 
+        // The same square in zones as in InActiveArea, so an object created there is kept.
+        var zone = ZoneSystem.GetZone(point);
         for (var i = 0; i < destinations.Length; i++)
         {
             ref var d = ref destinations[i];
-            // This range is a circle in metres, unlike the zone square in InActiveArea. For radius
-            // 1 it is 96 m.
-            var range = d.ZoneRadius * 64f + 32f; // zone radius in metres plus half a zone
-            if (Vector3.Distance(point, d.Position) > range) continue;
+            var r = d.ZoneRadius;
+            if (zone.x < d.Zone.x - r || zone.x > d.Zone.x + r || zone.y < d.Zone.y - r || zone.y > d.Zone.y + r) continue;
             __result = false;
             return;
         }

@@ -141,6 +141,22 @@ namespace PortalPreload.Tests
         }
 
         [Fact]
+        public void KeepingZonesLive_AnObjectInACornerZoneStaysUntilTheDestinationIsReleased()
+        {
+            // Zone (11, -4): a corner of the radius-2 square around the far portal's zone (9, -6), 214 m away.
+            var oak = ZDOMan.instance.CreateNewZDO(new Vector3(730f, 32f, -230f), "Oak1".GetStableHashCode());
+            oak.Type = ZDO.ObjectType.Solid;
+            FrameLoop.Step();
+            var tree = ZNetScene.instance.m_instances.GetValueOrDefault(oak);
+            FrameLoop.Run(0.5f);
+            Assert.True(tree);
+            GameHost.Run("goto 0 -30");
+            FrameLoop.Run(0.5f);
+            Assert.False(tree);
+            ZDOMan.instance.DestroyZDO(oak);
+        }
+
+        [Fact]
         public void Ownership_AClientsDestinationObjectsGoToIt()
         {
             var client = ZNet.instance.AddPeer("Steam_3", "Friend");
