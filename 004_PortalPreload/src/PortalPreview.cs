@@ -245,8 +245,8 @@ public class PortalPreview : MonoBehaviour
     var grow = reveal != RevealStyle.Fade && _reveal < 1;
     if (style == ViewStyle.Clear && !grow)
     {
-      // Plain without a reveal restores the base arrays once, then skips the upload on later
-      // frames.
+      // Clear with no Iris or Spiral reveal still growing restores the base arrays once, then skips
+      // the upload on later frames.
       if (!_animated) return;
       _animated = false;
       _mesh.SetUVs(0, _baseUv);

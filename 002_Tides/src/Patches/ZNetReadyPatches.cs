@@ -9,7 +9,7 @@ internal class ZNetReadyPatches
     internal static class ZNet_Update_Patch
     {
         /// <summary>
-        /// Runs on every ZNet frame. TidesManager acts only when the world first becomes ready.
+        /// Runs on every ZNet frame: once the world is ready, TidesManager moves the water and the plants.
         /// </summary>
         private static void Postfix()
         {
