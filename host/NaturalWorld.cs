@@ -33,6 +33,7 @@ namespace Host
                 var c = go.AddComponent<Character>();
                 c.m_name = name;
                 c.m_faction = faction;
+                go.AddComponent<Rigidbody>().useGravity = false;
                 var col = go.AddComponent<CapsuleCollider>();
                 col.center = Vector3.up;
                 Content.NetPrefabs.Add(go);

@@ -1,5 +1,5 @@
-// Stand-in for the game's creatures and what moves them: BaseAI (follow a target, else keep to the
-// spawn point), AnimalAI/MonsterAI, Tameable, Projectile (flies by its velocity), ShieldGenerator,
+// Stand-in for the game's creatures and what moves them: BaseAI (follow a target or hunt the nearest
+// player, else keep to the spawn point), AnimalAI/MonsterAI, Tameable, Projectile (flies by its velocity), ShieldGenerator,
 // and SpawnSystem (one per loaded zone: spawns its creatures around the players in its zone).
 using System;
 using System.Collections.Generic;
@@ -27,14 +27,15 @@ public class BaseAI : MonoBehaviour
         m_spawnPoint = m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetVec3(ZDOVars.s_spawnPoint, transform.position) : transform.position;
     }
 
-    // Walks to the followed target, else back within range of its patrol or spawn point.
+    // Walks to the followed target or, hunting, to the nearest player, else back within range of its patrol or spawn point.
     private void FixedUpdate()
     {
         if (!m_nview || !m_nview.IsOwner() || !m_character || !m_character.m_body) return;
         Vector3 home = m_patrolPoint ?? m_spawnPoint;
         m_randomMoveTarget ??= home;
-        Vector3 goal = m_follow ? m_follow.transform.position : m_randomMoveTarget.Value;
-        float stop = m_follow ? 3f : (Utils.DistanceXZ(transform.position, home) > m_randomMoveRange ? 1f : float.MaxValue);
+        GameObject target = m_follow ? m_follow : m_huntPlayer ? Player.GetClosestPlayer(transform.position, float.MaxValue)?.gameObject : null;
+        Vector3 goal = target ? target.transform.position : m_randomMoveTarget.Value;
+        float stop = target ? 3f : (Utils.DistanceXZ(transform.position, home) > m_randomMoveRange ? 1f : float.MaxValue);
         var dir = Vector3.ProjectOnPlane(goal - transform.position, Vector3.up);
         m_path.Clear();
         if (dir.magnitude <= stop) { m_character.m_body.linearVelocity = Vector3.zero; return; }

@@ -304,7 +304,7 @@ namespace NaturalForces.Tests
                 Assert.InRange(horde.Count, 2, 8);
                 foreach (var mob in horde)
                 {
-                    var d = mob.transform.position - Player.m_localPlayer.transform.position;
+                    var d = mob.GetComponent<BaseAI>().m_spawnPoint - Player.m_localPlayer.transform.position;
                     Assert.InRange(new Vector2(d.x, d.z).magnitude, 28f, 45f);
                     Assert.InRange(mob.GetLevel(), 2, 3);
                     Assert.True(mob.GetComponent<BaseAI>().m_huntPlayer);
@@ -359,14 +359,9 @@ namespace NaturalForces.Tests
         }
 
         [Fact]
-        public void BloodMoon_TestHordesStayWithoutAMoonAndTheMoonsHordeLeavesWithIt()
+        public void BloodMoon_TheHordeHuntsThePlayerAndLeavesAfterTheMoonOnceNoPlayerIsNear()
         {
-            Run("wait 2.5"); // the last moon's horde is gone
             Assert.Contains("Blutmond-Horde (3)", Nf("bm spawn abc"));
-            int spawned = Horde().Count;
-            Assert.InRange(spawned, 1, 3);
-            Run("wait 5");
-            Assert.Equal(spawned, Horde().Count);
             Assert.Equal("[NF] Benutzung: nf bm spawn [Anzahl] | nf bm champion", Nf("bm"));
 
             Reset();
@@ -380,12 +375,16 @@ namespace NaturalForces.Tests
                 int level = mob.GetLevel();
                 Run("wait 3");
                 Nf("phase C");
-                Run("wait 7");
+                Run("wait 8");
                 Assert.Equal(level, mob.GetLevel());
+                Assert.True(Vector3.Distance(mob.transform.position, Player.m_localPlayer.transform.position) < 4f);
+                var zdo = mob.m_nview.GetZDO();
+                Run("goto 300 -100");                // out of range when the moon ends
                 Nf("stop");
-                Run("goto 200 0");
-                Run("wait 2.5");
-                Assert.Empty(Horde());
+                Run("wait 3");
+                Run("goto 90 0");                    // loaded again, no player near
+                Run("wait 5");
+                Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
             }
             finally { Plugin.BloodMoonChampion.Value = true; }
         }

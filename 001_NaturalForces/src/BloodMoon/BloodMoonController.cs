@@ -296,8 +296,6 @@ public static class BloodMoonController
     // ---------- Owner: Abzug, Sterne vergeben und zurücknehmen ----------
     static readonly Dictionary<Character, float> _firstSeen = new Dictionary<Character, float>();
     static float _scanTimer;
-    /// <summary>A blood moon ran here; its horde leaves once no player is near.</summary>
-    static bool _moonLingers;
 
     static void OwnerScan()
     {
@@ -310,11 +308,8 @@ public static class BloodMoonController
         var ev = NaturalForces.Core.EventDirector.Current;
         var prof = ActiveProfile;
         bool bonusNow = prof != null && prof.StarBonusActive(ev.Phase);
-        // spawned mobs leave with the moon (and during the recovery phase); without a moon, mobs
-        // of 'nf bm spawn' stay
-        if (prof != null) _moonLingers = true;
-        bool cleanup = prof == null ? _moonLingers : ev.Phase == NaturalForces.Core.EventPhase.Recovery;
-        bool hordeLeft = false;
+        // spawned mobs leave with the moon (and during the recovery phase)
+        bool cleanup = prof == null || ev.Phase == NaturalForces.Core.EventPhase.Recovery;
 
         foreach (var c in Character.GetAllCharacters().ToList())
         {
@@ -326,7 +321,6 @@ public static class BloodMoonController
             {
                 // Nur wegräumen, wenn kein Spieler im Umkreis von 30 m ist.
                 if (Player.GetClosestPlayer(c.transform.position, 30f) == null) ZNetScene.instance.Destroy(c.gameObject);
-                else hordeLeft = true;
                 continue;
             }
             if (bonusNow)
@@ -360,7 +354,6 @@ public static class BloodMoonController
                 zdo.Set(ZdoStar, false); zdo.Set(ZdoBaseLevel, 0);
             }
         }
-        if (prof == null && !hordeLeft) _moonLingers = false;
         // Cleared completely when no bonus is active. Above 500 entries, destroyed creatures are
         // dropped; Unity compares them equal to null.
         if (_firstSeen.Count > 500 || !bonusNow)
