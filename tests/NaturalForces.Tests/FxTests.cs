@@ -25,7 +25,7 @@ namespace NaturalForces.Tests
         private static Player Me => Player.m_localPlayer;
         private static IEnumerable<AudioSource> Sounds(string bank) => Object.FindObjectsOfType<AudioSource>().Where(s => s.gameObject.name == "NF_Sfx_" + bank);
         private static string Voice(string layer) =>
-            LayeredMusicManager.FormatStatus().Split('\n').FirstOrDefault(l => l.Contains("/" + layer + ":") || l.Contains("/" + layer + " ("))?.Trim();
+            LayeredMusicManager.FormatStatus().Split('\n').FirstOrDefault(l => l.Contains(EventDirector.Current.EventId + "/" + layer + ":") || l.Contains(EventDirector.Current.EventId + "/" + layer + " ("))?.Trim();
         private static void Near(Color a, Color b) => Assert.True(((Vector4)a - (Vector4)b).magnitude < 1e-3f, a + " " + b);
 
         // Counts what appears in the frames a test runs.
@@ -181,6 +181,18 @@ namespace NaturalForces.Tests
                 Assert.Equal(0.5f, vanilla.volume, 0.01f);
             }
             finally { Plugin.VanillaDuckStrength.Value = 1f; }
+        }
+
+        [Fact]
+        public void Music_AnEventStartedAgainWhileItsMusicFadesGetsAllItsLayers()
+        {
+            Nf("start test");
+            Nf("phase C");
+            Run("wait 2");
+            Nf("stop");
+            Nf("start test");
+            Run("wait 0.1");
+            Assert.NotNull(Voice("A_drone"));
         }
 
         [Fact]

@@ -180,15 +180,14 @@ public static class LayeredMusicManager
 
     private static void EnsureVoices(string eventId, List<MusicLayerClip> layers)
     {
-        // Voices are built once per event id. While any exist for this event, no layers are added.
-        if (_voices.Any(v => v.EventId == eventId)) return;
         if (_root == null)
         {
             _root = new GameObject("NaturalForces_Music");
             // One persistent object carries every source, so playback survives scene loads.
             UnityEngine.Object.DontDestroyOnLoad(_root);
         }
-        foreach (var layer in layers)
+        // A voice for every layer that has none, also beside voices of this event still fading out.
+        foreach (var layer in layers.Where(l => !_voices.Any(v => v.EventId == eventId && v.Layer == l)))
         {
             var src = _root.AddComponent<AudioSource>();
             src.clip = layer.Clip;
