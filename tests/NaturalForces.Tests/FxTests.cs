@@ -196,6 +196,25 @@ namespace NaturalForces.Tests
         }
 
         [Fact]
+        public void Music_AnEventWithoutMusicLeavesTheGamesMusic()
+        {
+            Plugin.PlaceholderMusic.Value = false;
+            try
+            {
+                Nf("reload");
+                Nf("start firestorm");
+                Nf("phase C");
+                Run("wait 3");
+                Assert.Equal(1f, MusicMan.instance.m_musicSource.volume);
+            }
+            finally
+            {
+                Plugin.PlaceholderMusic.Value = true;
+                Nf("reload");
+            }
+        }
+
+        [Fact]
         public void Music_FilesOfAnEventOrItsPlaceholderFolderComeFirstAndPreviewPlaysThem()
         {
             string music = MusicLibrary.MusicRoot, own = Path.Combine(music, "firestorm"), ph = Path.Combine(music, "_placeholder", "eerienight");

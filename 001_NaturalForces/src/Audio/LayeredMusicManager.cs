@@ -150,7 +150,8 @@ public static class LayeredMusicManager
 
         UpdateVoices(dt, fade);
 
-        float vanillaTarget = _previewEvent != null ? 0f : VanillaGainForPhase(phase, progress);
+        // An event without layers leaves the game's music as it is.
+        float vanillaTarget = layers?.Count == 0 ? 1f : _previewEvent != null ? 0f : VanillaGainForPhase(phase, progress);
         // With duck strength 0.8 and target 0 this gives 0.2, and strength 0 keeps 1. The gain
         // then moves at most 0.5 per second, so a full swing takes 2 seconds.
         float vanillaFloor = 1f - Plugin.VanillaDuckStrength.Value * (1f - vanillaTarget);
