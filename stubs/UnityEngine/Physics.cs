@@ -33,6 +33,12 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
+
+        internal override void OnCloned(Object original)
+        {
+            var o = (Rigidbody)original;
+            isKinematic = o.isKinematic; useGravity = o.useGravity;
+        }
     }
 
     public class TrailRenderer : Renderer

@@ -334,7 +334,7 @@ namespace PortalPreload.Tests
             Assert.True(copper.transform.position.z > Near.z && Utils.DistanceXZ(copper.transform.position, Near) < 10f);
             ZNetScene.instance.Destroy(copper.gameObject);
 
-            // A tame following the player behind the portal goes through; a wild wolf does not.
+            // A tame following the player behind the portal goes through, however long after it spawned; a wild wolf does not.
             foreach (bool tamed in new[] { true, false })
             {
                 GameHost.Run("goto 0 0");
@@ -344,6 +344,7 @@ namespace PortalPreload.Tests
                 {
                     wolf.SetTamed(tamed);
                     wolf.GetBaseAI().m_follow = P.gameObject;
+                    FrameLoop.Run(3f);
                     GameHost.Run("goto 0 12");
                     FrameLoop.Run(4f);
                     Assert.Equal(tamed, Utils.DistanceXZ(wolf.transform.position, Far) < 10f);
