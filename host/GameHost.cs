@@ -98,6 +98,9 @@ namespace Host
             player.SetPlaceMode(hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null);
             NaturalWorld.Enter(World);
             PortalWorld.Enter();
+            // The player spawns once the game has started.
+            FrameLoop.Step();
+            player.OnSpawned(false);
         }
 
         public static void LeaveWorld()

@@ -17,6 +17,7 @@ namespace Host
         private static Transform s_root;
         private static Mesh s_cube;
         private static GameObject s_zoneCtrl;
+        private static bool s_placed;
 
         public static void Create()
         {
@@ -104,7 +105,7 @@ namespace Host
             return go;
         }
 
-        // Called as the world loads, after the local player has spawned.
+        // Called as the world loads, after the local player is made.
         public static void Enter()
         {
             var world = GameHost.World;
@@ -132,8 +133,10 @@ namespace Host
             player.m_eye.SetParent(player.transform, false);
             player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
             player.m_customData = s_customData;
-            player.OnSpawned(false);
 
+            // The world's own objects are made once; each later login loads them with the world.
+            if (s_placed) return;
+            s_placed = true;
             Place("portal_wood", NearPortal, Quaternion.Euler(0f, 180f, 0f)).Set(ZDOVars.s_tag, "home");
             Place("portal_wood", FarPortal, Quaternion.Euler(0f, 90f, 0f)).Set(ZDOVars.s_tag, "home");
             for (int i = 0; i < 5; i++) Place("Oak1", FarPortal + Quaternion.Euler(0f, 72f * i, 0f) * new Vector3(0f, 0f, 12f), Quaternion.identity);

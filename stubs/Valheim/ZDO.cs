@@ -1,6 +1,6 @@
 // Stand-in for the game's object database: ZDOs (position, sector, owner, values, connections),
 // ZDOMan (objects by id and by sector, the peers and their sync lists, ownership hand-over, portal
-// links) and ZNetView (a scene object's ZDO). Zones and sectors are both 64 m squares (Vector2s).
+// links, the world's save) and ZNetView (a scene object's ZDO). Zones and sectors are both 64 m squares (Vector2s).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,13 +149,29 @@ public class ZDOMan
         }
     }
 
+    // The world's save: the persistent objects of network prefabs keep their ids from the session
+    // that left the world to the one that loads it again, owner-less until a machine near them takes them.
+    private static readonly List<ZDO> s_worldSave = new List<ZDO>();
+
     public ZDOMan(long sessionID)
     {
         m_sessionID = sessionID;
         s_instance = this;
+        foreach (var zdo in s_worldSave)
+        {
+            zdo.SetOwner(0L);
+            m_objectsByID[zdo.m_uid] = zdo;
+            MoveSector(zdo, null, zdo.GetSector());
+        }
     }
 
-    public void ShutDown() { if (s_instance == this) s_instance = null; }
+    public void ShutDown()
+    {
+        if (s_instance != this) return;
+        s_worldSave.Clear();
+        s_worldSave.AddRange(m_objectsByID.Values.Where(z => z.Persistent && ZNetScene.instance && ZNetScene.instance.HasPrefab(z.GetPrefab())));
+        s_instance = null;
+    }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {

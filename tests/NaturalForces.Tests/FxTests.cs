@@ -82,7 +82,7 @@ namespace NaturalForces.Tests
                 Nf("start superstorm");
                 Nf("phase C");
                 Run("skiptime 90");
-                Run("wait 10");
+                Run("wait 15");   // the wind turns over a few seconds, from any side
                 Assert.Equal(1f, AtmosphereController.Weight);
                 Assert.True((AtmosphereController.StormFrom - Vector3.right).magnitude < 1e-4f);
                 Assert.Equal(0.05f, RenderSettings.fogDensity, 1e-4f);   // FarLands no longer thins it

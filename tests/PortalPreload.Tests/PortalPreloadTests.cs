@@ -257,6 +257,11 @@ namespace PortalPreload.Tests
                 P.SetLookDir(Vector3.forward, 0f);
                 FrameLoop.Run(5.5f);
                 Assert.True(Loaded(0, 0));
+                // The world loaded again keeps its portals' ids, so the remembered destination is still preloaded.
+                GameHost.Run("logout");
+                GameHost.Run("login");
+                FrameLoop.Run(3f);
+                Assert.True(Loaded(0, 0));
                 // A private portal of someone else is not previewed.
                 far.Set("TargetPortal PortalMode", 1);
                 far.Set("TargetPortal PortalOwnerId", "123");

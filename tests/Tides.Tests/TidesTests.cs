@@ -91,9 +91,8 @@ namespace Tides.Tests
         {
             GameHost.Run("tides_diag v");
             GameHost.LeaveWorld();
-            GameHost.EnterWorld();
             Assert.True(Diagnostics.DebugVegetationEnabled);
-            FrameLoop.Step();
+            GameHost.EnterWorld();   // runs the world's first frame
             Assert.False(Diagnostics.DebugVegetationEnabled);
         }
 
