@@ -36,6 +36,7 @@ namespace Host
             var water = go.AddComponent<WaterVolume>();
             water.m_collider = go.AddComponent<BoxCollider>();
             water.m_collider.size = size;
+            water.m_collider.isTrigger = true;
             var surface = new GameObject("WaterSurface");
             surface.transform.SetParent(go.transform, false);
             water.m_waterSurface = surface.AddComponent<MeshRenderer>();
