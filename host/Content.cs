@@ -1,6 +1,6 @@
 // The game's content the plugins look up by name, as blank placeholders: item prefabs (a simple
-// mesh and an empty icon each), the hammer with its piece table, the vanilla stack pieces and a
-// swamp tree log. They live under an inactive root, as prefabs do.
+// mesh and an empty icon each), the hammer with its piece table, the vanilla stack pieces (one of
+// 30 Silver) and a swamp tree log. They live under an inactive root, as prefabs do.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -21,7 +21,8 @@ namespace Host
         {
             { "wood_stack", "Wood" }, { "wood_fine_stack", "FineWood" }, { "wood_core_stack", "RoundLog" }, { "wood_yggdrasil_stack", "YggdrasilWood" },
             { "blackwood_stack", "Blackwood" }, { "stone_pile", "Stone" }, { "coal_pile", "Coal" }, { "blackmarble_pile", "BlackMarble" },
-            { "grausten_pile", "Grausten" }, { "skull_pile", "TrophySkeleton" }, { "bone_stack", "BoneFragments" }, { "treasure_stack", "Coins" }
+            { "grausten_pile", "Grausten" }, { "skull_pile", "TrophySkeleton" }, { "bone_stack", "BoneFragments" }, { "treasure_stack", "Coins" },
+            { "silver_stack", "Silver" }
         };
 
         public static void Create(HashSet<string> without)
@@ -49,7 +50,7 @@ namespace Host
                 piece.m_name = "$piece_" + Stacks[i, 0];
                 piece.m_icon = Icon(Stacks[i, 0]);
                 var item = Items.FirstOrDefault(x => x.name == Stacks[i, 1]);
-                piece.m_resources = new[] { new Piece.Requirement { m_resItem = item ? item.GetComponent<ItemDrop>() : null, m_amount = 50 } };
+                piece.m_resources = new[] { new Piece.Requirement { m_resItem = item ? item.GetComponent<ItemDrop>() : null, m_amount = Stacks[i, 1] == "Silver" ? 30 : 50 } };
                 table.m_pieces.Add(stack);
             }
 

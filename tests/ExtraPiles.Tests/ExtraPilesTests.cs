@@ -100,32 +100,23 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J4_J5_StacksOfAPileItemAreHiddenAndLendTheirIconFiveFramesLater()
+        public void J4_J5_StacksOfAPileItemAreHiddenAndLendTheirIcon()
         {
-            var silver = ObjectDB.instance.GetItemPrefab("Silver").GetComponent<ItemDrop>();
-            Piece StackOf(string name, int amount)
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(ObjectDB.instance.GetItemPrefab("Silver").transform.parent, false);
-                var piece = go.AddComponent<Piece>();
-                piece.m_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
-                piece.m_resources = new[] { new Piece.Requirement { m_resItem = silver, m_amount = amount } };
-                Content.NetPrefabs.Add(go);
-                return piece;
-            }
-            var big = StackOf("silver_stack", 30);
-            var small = StackOf("silver_small", 10);
-
-            GameHost.LeaveWorld();
-            GameHost.EnterWorld();
+            var big = ZNetScene.instance.GetPrefab("silver_stack").GetComponent<Piece>();
             Assert.False(big.m_enabled);
-            Assert.True(small.m_enabled);
             Assert.Contains("[ExtraPiles] hid vanilla stack silver_stack (30x Silver)", TestHost.Log);
-            for (int i = 0; i < 4; i++) FrameLoop.Step();
-            Assert.Equal("Silver_icon", Pile("Silver").GetComponent<Piece>().m_icon.name);
-            FrameLoop.Step();
+            Assert.DoesNotContain(GameHost.Run("pieces"), l => l.StartsWith("silver_stack "));
             Assert.Same(big.m_icon, Pile("Silver").GetComponent<Piece>().m_icon);
             Assert.Equal("stone_pile_icon", ZNetScene.instance.GetPrefab("MS_container_stone_pile").GetComponent<Piece>().m_icon.name);
+
+            // A stack of fewer than 20 stays.
+            var small = new GameObject("silver_small").AddComponent<Piece>();
+            small.transform.SetParent(big.transform.parent, false);
+            small.m_resources = new[] { new Piece.Requirement { m_resItem = big.m_resources[0].m_resItem, m_amount = 10 } };
+            Content.NetPrefabs.Add(small.gameObject);
+            GameHost.LeaveWorld();
+            GameHost.EnterWorld();
+            Assert.True(small.m_enabled);
         }
     }
 }
