@@ -193,6 +193,10 @@ namespace NaturalForces.Tests
             Nf("start test");
             Run("wait 0.1");
             Assert.NotNull(Voice("A_drone"));
+            // A new layer beside one still playing starts with it.
+            Nf("phase C");
+            Run("wait 1");
+            Assert.DoesNotContain("gestoppt", Voice("C_2_wind"));
         }
 
         [Fact]

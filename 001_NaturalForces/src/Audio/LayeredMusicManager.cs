@@ -304,10 +304,11 @@ public static class LayeredMusicManager
         foreach (var group in _voices.GroupBy(v => v.EventId + "|" + (int)v.Layer.Phase))
         {
             bool anyTarget = group.Any(v => v.Target > 0f);
-            bool anyPlaying = group.Any(v => v.Source != null && v.Source.isPlaying);
-            // A group starts only when none of its sources plays. They are rewound and scheduled
-            // on the DSP clock 0.1 seconds ahead, so all layers stay sample-aligned.
-            if (anyTarget && !anyPlaying)
+            bool anyStopped = group.Any(v => v.Source != null && !v.Source.isPlaying);
+            // A group starts when one of its sources does not play (a new layer beside a playing one
+            // restarts them all). They are rewound and scheduled on the DSP clock 0.1 seconds ahead,
+            // so all layers stay sample-aligned.
+            if (anyTarget && anyStopped)
             {
                 double start = AudioSettings.dspTime + 0.1;
                 foreach (var v in group)
