@@ -24,8 +24,11 @@ namespace NaturalForces.Tests
         private static string Env => EnvMan.instance.GetCurrentEnvironment().m_name;
         private static Player Me => Player.m_localPlayer;
         private static IEnumerable<AudioSource> Sounds(string bank) => Object.FindObjectsOfType<AudioSource>().Where(s => s.gameObject.name == "NF_Sfx_" + bank);
-        private static string Voice(string layer) =>
-            LayeredMusicManager.FormatStatus().Split('\n').FirstOrDefault(l => l.Contains(EventDirector.Current.EventId + "/" + layer + ":") || l.Contains(EventDirector.Current.EventId + "/" + layer + " ("))?.Trim();
+        private static string Voice(string layer)
+        {
+            string name = EventDirector.Current.EventId + "/" + layer;
+            return LayeredMusicManager.FormatStatus().Split('\n').FirstOrDefault(l => l.Contains(name + ":") || l.Contains(name + " ("))?.Trim();
+        }
         private static void Near(Color a, Color b) => Assert.True(((Vector4)a - (Vector4)b).magnitude < 1e-3f, a + " " + b);
 
         // Counts what appears in the frames a test runs.
