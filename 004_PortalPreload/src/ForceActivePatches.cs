@@ -150,13 +150,13 @@ public class ForceActivePatches
         if (destinations.Length == 0 || ZDOMan.instance == null) return;
 
         var created = 0;
-        // One visited set per frame, shared by all destinations, so overlapping destinations don't
-        // gather a zone twice.
-        _visitedSectors.Clear();
         var frame = Time.frameCount;
         for (var i = 0; i < destinations.Length && created < MaxCreatesPerFrame; i++)
         {
             ref var d = ref destinations[i];
+            // One visited set per destination: a zone shared by overlapping destinations is
+            // gathered for each, since its objects may be within range of only one of them.
+            _visitedSectors.Clear();
             // d is taken by ref so the NextScanFrame write below is stored in the shared array.
             if (frame < d.NextScanFrame) continue;
 

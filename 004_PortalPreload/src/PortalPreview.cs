@@ -54,7 +54,7 @@ public class PortalPreview : MonoBehaviour
   internal float LastRenderTime;
 
   internal float Distance;
-  private float _hiddenSince;
+  private float _hiddenSince = -1f;
 
   /// <summary>Opening mesh resolution and rim feather.</summary>
   private const int Segments = 64, Rings = 20;
@@ -602,5 +602,10 @@ public class PortalPreview : MonoBehaviour
     ReleaseTexture();
     if (_mat != null)
       Destroy(_mat);
+    // The opening and lens meshes were built at runtime, so they go with the preview.
+    if (_mesh != null)
+      Destroy(_mesh);
+    if (_lens)
+      Destroy(_lens.GetComponent<MeshFilter>().sharedMesh);
   }
 }
