@@ -151,7 +151,7 @@ namespace NaturalForces.Atmosphere
                 Compat.SeasonInfo season = Compat.SeasonProvider.Get();
                 // Winter counts as mountain, so rain becomes snow everywhere except in the
                 // Mistlands and Ashlands.
-                mountain = season.Valid && season.Season == Compat.NfSeason.Winter;
+                mountain = biome != Heightmap.Biome.Mistlands && season.Valid && season.Season == Compat.NfSeason.Winter;
             }
 
             string mappedEnv = env;

@@ -63,6 +63,13 @@ internal class SuperMoon : MonoBehaviour
         _disc = MakeQuad("disc", _discMat);
     }
 
+    private void OnDestroy()
+    {
+        // The materials and their textures were made at runtime, so they go with the moon.
+        if (_discMat != null) { Destroy(_discMat.mainTexture); Destroy(_discMat); }
+        if (_haloMat != null) { Destroy(_haloMat.mainTexture); Destroy(_haloMat); }
+    }
+
     private Transform MakeQuad(string name, Material mat)
     {
         GameObject q = GameObject.CreatePrimitive(PrimitiveType.Quad);

@@ -138,8 +138,9 @@ public static class MusicLibrary
 
             AudioClip clip = null;
             yield return LoadClip(path, c => clip = c);
-            // Checked after each clip, since a reload may have happened while it loaded.
-            if (generation != _generation) yield break;
+            // Checked after each clip, since a reload may have happened while it loaded; the clip
+            // is then freed, as ReloadAll freed the ones already added.
+            if (generation != _generation) { if (clip != null) UnityEngine.Object.Destroy(clip); yield break; }
             if (clip == null) continue;
             clip.name = eventId + "/" + stem;
             music.Layers.Add(new MusicLayerClip { Name = stem, Phase = phase, Clip = clip,
@@ -188,6 +189,9 @@ public static class MusicLibrary
                 + string.Join(", ", mm.m_music.Where(m => m != null).Select(m => m.m_name)));
             return;
         }
+        // Peak clips loaded from placeholder files are freed; the generated tones are kept for reuse.
+        foreach (var l in music.Layers)
+            if (l.Phase == EventPhase.Peak && l.Clip != null && !l.Clip.name.StartsWith("nf_ph_")) UnityEngine.Object.Destroy(l.Clip);
         music.Layers.RemoveAll(l => l.Phase == EventPhase.Peak);
         music.Layers.Add(new MusicLayerClip
         {

@@ -96,9 +96,18 @@ namespace NaturalForces.Audio
                 {
                     AudioClip? clip = null;
                     yield return MusicLibrary.LoadClip(file, c => clip = c);
-                    // Reload may have run while the clip was loading.
+                    // Reload may have run while the clip was loading. The clips this run loaded are
+                    // then freed, since nothing else holds them.
                     if (generation != _generation)
                     {
+                        foreach (AudioClip? done in loaded.Values.SelectMany(b => b).Concat(bucket).Append(clip))
+                        {
+                            if (done != null)
+                            {
+                                Object.Destroy(done);
+                            }
+                        }
+
                         yield break;
                     }
 

@@ -15,14 +15,17 @@ namespace NaturalForces.Hazards
 
         private static readonly Dictionary<ZDOID, GameObject> _active = new Dictionary<ZDOID, GameObject>();
         private static bool _localOn;
+        private static ZDOID _localId;
 
         /// <summary>Called locally to switch the local player's effect on or off.</summary>
         public static void SetLocal(bool on)
         {
             Player player = Player.m_localPlayer;
-            // Sends only on a real change, so calling this every frame produces no repeated RPCs.
-            if (on == _localOn || player == null || ZRoutedRpc.instance == null) return;
+            // Sends only on a real change or for a new (respawned) player, so calling this every
+            // frame produces no repeated RPCs.
+            if (player == null || ZRoutedRpc.instance == null || (on == _localOn && player.GetZDOID() == _localId)) return;
             _localOn = on;
+            _localId = player.GetZDOID();
 
             ZPackage pkg = new ZPackage();
             pkg.Write(player.GetZDOID());

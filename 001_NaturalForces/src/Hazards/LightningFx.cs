@@ -154,7 +154,7 @@ namespace NaturalForces.Hazards
             lr.positionCount = pts.Count;
             lr.SetPositions(pts.ToArray());
             lr.startWidth = width * 0.6f;
-            lr.endWidth = width;
+            lr.endWidth = endWidth;
             lr.widthMultiplier = 1f;
             lr.material = mat;
             lr.startColor = lr.endColor = new Color(0.85f, 0.9f, 1f, 1f);
