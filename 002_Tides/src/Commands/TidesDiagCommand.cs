@@ -31,6 +31,8 @@ namespace Tides.Commands
                 Console.instance.Print("Logging disabled. All diagnostics OFF.");
             }else if (arg == "tides" || arg=="t"){
                 Diagnostics.DebugTidesEnabled = true;
+                // The next tide update logs its details once.
+                TideSystem._debugTidesEnabled = true;
                 Console.instance.Print("Logging enabled. Tides diagnostics ON.");
             }else if (arg == "swampmovement" || arg=="swamp"||arg=="s"){
                 Diagnostics.DebugSwampMovementEnabled = true;

@@ -23,7 +23,9 @@ namespace Tides.Commands
                 // Config and time details go to the log as warnings, and only while tides
                 // diagnostics are on.
                 Jotunn.Logger.LogWarning($"[Config Values] base ocean level={TidesConfig.BaseWaterLevel.Value}m, amp={TidesConfig.TideAmplitude.Value}m");
-                Jotunn.Logger.LogWarning($"[Time] current day={EnvMan.instance.GetCurrentDay()}, m_totalSeconds={EnvMan.instance.m_totalSeconds}, m_dayLengthSec={EnvMan.instance.m_dayLengthSec}, m_smoothDayFraction={EnvMan.instance.m_smoothDayFraction}");
+                // The time exists only in a loaded world, not at the main menu.
+                if (EnvMan.instance != null)
+                    Jotunn.Logger.LogWarning($"[Time] current day={EnvMan.instance.GetCurrentDay()}, m_totalSeconds={EnvMan.instance.m_totalSeconds}, m_dayLengthSec={EnvMan.instance.m_dayLengthSec}, m_smoothDayFraction={EnvMan.instance.m_smoothDayFraction}");
 
 
             } 

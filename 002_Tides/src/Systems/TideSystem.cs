@@ -25,9 +25,14 @@ internal class TideSystem
     /// Holds the offset after freeze modifiers. VegetationSystem reads it to move the lilies.
     /// </summary>
     internal static float _lastTideOffset = 0f;
+    /// <summary>
+    /// Holds the base level after freeze modifiers. VegetationSystem lifts the lilies by its
+    /// distance from the vanilla sea level.
+    /// </summary>
+    internal static float _lastBaseWaterY = 30f;
     private static Transform _waterPlane;
     
-    private static bool _debugTidesEnabled = false;
+    internal static bool _debugTidesEnabled = false;
 
     internal static void UpdateTides()
     {
@@ -62,6 +67,7 @@ internal class TideSystem
         ApplyCompatibilityModifiers(ref offset, ref baseWaterY);
         
         _lastTideOffset = offset;
+        _lastBaseWaterY = baseWaterY;
         
         float waterY = baseWaterY + offset;
 

@@ -234,8 +234,9 @@ internal static class VegetationSystem
             // -0.8 gives -0.8.
             float newOffset = Mathf.Clamp(TideSystem._lastTideOffset, WaterLily.MinOffset, WaterLily.MaxOffset);
             
-            // Apply clamped offset while preserving rotation
-            matrix[1, 3] += newOffset;
+            // Apply clamped offset while preserving rotation. The lily was placed at the vanilla sea
+            // level, so it is first lifted to the base level the water sits at.
+            matrix[1, 3] += newOffset + TideSystem._lastBaseWaterY - ZoneSystem.instance.m_waterLevel;
             instances[i] = matrix;
         }
     }
