@@ -24,6 +24,13 @@ public class ForceActivePatches
     static readonly HashSet<ZoneSystem.SectorIndex> _visitedSectors = new();
     static readonly List<ZDO> _zdosToCreate = new();
 
+    /// <summary>
+    /// The square in zones around a destination. One at zone (10,5) with radius 1 covers zones 9
+    /// to 11 by 4 to 6.
+    /// </summary>
+    static bool InSquare(ref PortalPreloadPlugin.DestinationEntry d, Vector2s zone) =>
+        zone.x >= d.Zone.x - d.ZoneRadius && zone.x <= d.Zone.x + d.ZoneRadius && zone.y >= d.Zone.y - d.ZoneRadius && zone.y <= d.Zone.y + d.ZoneRadius;
+
     [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.InActiveArea), typeof(Vector3), typeof(Vector3)), HarmonyPostfix]
     static void InActiveArea(Vector3 point, ref bool __result)
     {
@@ -32,14 +39,10 @@ public class ForceActivePatches
         var destinations = PortalPreloadPlugin.CachedDestinations;
         if (destinations.Length == 0) return;
 
-        // The test is a square in zones. A destination at zone (10,5) with radius 1 covers zones 9
-        // to 11 by 4 to 6.
         var zone = ZoneSystem.GetZone(point);
         for (var i = 0; i < destinations.Length; i++)
         {
-            ref var d = ref destinations[i];
-            var r = d.ZoneRadius;
-            if (zone.x < d.Zone.x - r || zone.x > d.Zone.x + r || zone.y < d.Zone.y - r || zone.y > d.Zone.y + r) continue;
+            if (!InSquare(ref destinations[i], zone)) continue;
             __result = true;
             return;
         }
@@ -56,9 +59,7 @@ public class ForceActivePatches
         var zone = ZoneSystem.GetZone(point);
         for (var i = 0; i < destinations.Length; i++)
         {
-            ref var d = ref destinations[i];
-            var r = d.ZoneRadius;
-            if (zone.x < d.Zone.x - r || zone.x > d.Zone.x + r || zone.y < d.Zone.y - r || zone.y > d.Zone.y + r) continue;
+            if (!InSquare(ref destinations[i], zone)) continue;
             __result = false;
             return;
         }
@@ -102,9 +103,7 @@ public class ForceActivePatches
 
         for (var i = 0; i < destinations.Length; i++)
         {
-            ref var d = ref destinations[i];
-            var r = d.ZoneRadius;
-            if (sector.x >= d.Zone.x - r && sector.x <= d.Zone.x + r && sector.y >= d.Zone.y - r && sector.y <= d.Zone.y + r)
+            if (InSquare(ref destinations[i], sector))
                 return false;
         }
         return true;
@@ -154,11 +153,11 @@ public class ForceActivePatches
         for (var i = 0; i < destinations.Length && created < MaxCreatesPerFrame; i++)
         {
             ref var d = ref destinations[i];
+            // d is taken by ref so the NextScanFrame write below is stored in the shared array.
+            if (frame < d.NextScanFrame) continue;
             // One visited set per destination: a zone shared by overlapping destinations is
             // gathered for each, since its objects may be within range of only one of them.
             _visitedSectors.Clear();
-            // d is taken by ref so the NextScanFrame write below is stored in the shared array.
-            if (frame < d.NextScanFrame) continue;
 
             var before = created;
             for (var y = -d.ZoneRadius; y <= d.ZoneRadius && created < MaxCreatesPerFrame; y++)
