@@ -84,12 +84,16 @@ public static class MusicLibrary
             foreach (var layer in m.Layers)
             {
                 // Eigen erzeugte Clips nicht jedes Mal neu bauen.
-                if (layer.Clip != null && !layer.IsVanilla && !layer.Clip.name.StartsWith("nf_ph_"))
+                if (Owned(layer))
                     UnityEngine.Object.Destroy(layer.Clip);
             }
         }
         _cache.Clear();
     }
+
+    /// <summary>A clip loaded from a file: neither the game's nor a generated tone, which are reused.</summary>
+    private static bool Owned(MusicLayerClip layer) =>
+        layer.Clip != null && !layer.IsVanilla && !layer.Clip.name.StartsWith("nf_ph_");
 
     public static string Describe(string eventId)
     {
@@ -191,7 +195,7 @@ public static class MusicLibrary
         }
         // Peak clips loaded from placeholder files are freed; the generated tones are kept for reuse.
         foreach (var l in music.Layers)
-            if (l.Phase == EventPhase.Peak && l.Clip != null && !l.Clip.name.StartsWith("nf_ph_")) UnityEngine.Object.Destroy(l.Clip);
+            if (l.Phase == EventPhase.Peak && Owned(l)) UnityEngine.Object.Destroy(l.Clip);
         music.Layers.RemoveAll(l => l.Phase == EventPhase.Peak);
         music.Layers.Add(new MusicLayerClip
         {
