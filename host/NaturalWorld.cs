@@ -1,4 +1,4 @@
-// The world's parts that 001_NaturalForces acts on: the ground as a collider, weather
+// The world's parts that NaturalForces acts on: the ground as a collider, weather
 // environments per biome, the sun, clouds and sky, a hut with a roof and a bed, trees, creatures
 // for the blood moon, the camera, music and ambient sound, raids; and the console's verbs to sleep
 // and to start and end raids.

@@ -1,4 +1,4 @@
-// The world's water, as 002_Tides finds it: the ocean plane "WaterPlane" at sea level, water
+// The world's water, as Tides finds it: the ocean plane "WaterPlane" at sea level, water
 // volumes over the sea and the swamp (surface material "water"), and the clutter on them drawn by
 // instance renderers: water lilies on the water, cattails standing on the swamp's ground. As the
 // game's clutter system does, each renderer is enabled empty and then filled.

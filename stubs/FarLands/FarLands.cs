@@ -1,5 +1,5 @@
 // Stand-in for the FarLands plugin: it lets the player see farther by thinning the scene's fog
-// each frame through Visibility.Of (the method 001_NaturalForces patches).
+// each frame through Visibility.Of (the method NaturalForces patches).
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;

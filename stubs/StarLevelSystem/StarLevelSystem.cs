@@ -1,5 +1,5 @@
 // Stand-in for the StarLevelSystem plugin: creature levels, modifiers and size through its static
-// API (the methods 001_NaturalForces calls by reflection).
+// API (the methods NaturalForces calls by reflection).
 using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;

@@ -11,7 +11,7 @@ using static TestHost;
 
 namespace NaturalForces.Tests
 {
-    // Issue 4: start, the event's life and the nf command, sync, catalogue, planner, calendar, blood moon, patches.
+    // The start, the event's life and the nf command, sync, catalogue, planner, calendar, blood moon, patches.
     public class EventTests
     {
         public EventTests() => Reset();

@@ -11,7 +11,7 @@ using static TestHost;
 
 namespace NaturalForces.Tests
 {
-    // Issue 5: sky and weather, sound banks, music, lightning, distant thunder and hail.
+    // Sky and weather, sound banks, music, lightning, distant thunder and hail.
     public class FxTests
     {
         public FxTests()
