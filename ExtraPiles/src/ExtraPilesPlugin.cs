@@ -99,8 +99,8 @@ namespace ExtraPiles
             if (v == null || v.Length == 0) return null;
             Bounds b = src.bounds;
 
-            // mn holds the bounds centre, so positions are measured from the middle of the model.
-            Vector3 mn = b.center, ext = b.size;
+            // mid holds the bounds centre, so positions are measured from the middle of the model.
+            Vector3 mid = b.center, ext = b.size;
             int axis = 0;
             if (ext.y < Get(ext, axis)) axis = 1;
             if (ext.z < Get(ext, axis)) axis = 2;
@@ -112,8 +112,8 @@ namespace ExtraPiles
             {
                 // Normalised by the full size so both lateral axes weigh the same. The 1e-5 floor
                 // avoids dividing by zero on flat models.
-                float a = (Get(v[i], r1) - Get(mn, r1)) / Math.Max(Get(ext, r1), 1e-5f);
-                float c2 = (Get(v[i], r2) - Get(mn, r2)) / Math.Max(Get(ext, r2), 1e-5f);
+                float a = (Get(v[i], r1) - Get(mid, r1)) / Math.Max(Get(ext, r1), 1e-5f);
+                float c2 = (Get(v[i], r2) - Get(mid, r2)) / Math.Max(Get(ext, r2), 1e-5f);
                 lateral[i] = Math.Sqrt(a * a + c2 * c2);
                 lateralMean += lateral[i];
             }
@@ -122,7 +122,7 @@ namespace ExtraPiles
             // "hollow" side = the side where the lateral distance grows along the axis
             double cov = 0;
             for (int i = 0; i < v.Length; i++)
-                cov += (Get(v[i], axis) - Get(mn, axis)) * (lateral[i] - lateralMean);
+                cov += (Get(v[i], axis) - Get(mid, axis)) * (lateral[i] - lateralMean);
 
             float sign = cov >= 0 ? 1f : -1f; // towards the larger end values
             Vector3 hollow = axis == 0 ? new Vector3(sign, 0, 0)
