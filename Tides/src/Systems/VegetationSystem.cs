@@ -255,12 +255,12 @@ internal static class VegetationSystem
             float groundHeight = ZoneSystem.instance.GetGroundHeight(position);
             // Water depth above the ground. Base 30 and ground 29.0 give a depth of 1.0.
             float originalY = TideSystem.OceanBaseY - groundHeight;
-            float rotationOffset = CalculateCattailOffset(originalY);
+            float heightOffset = CalculateCattailOffset(originalY);
             if (Diagnostics.DebugVegetationEnabled)
             {
-                Jotunn.Logger.LogInfo($"Cattail originally at {originalY} from base, moved by {rotationOffset}");
+                Jotunn.Logger.LogInfo($"Cattail originally at {originalY} from base, moved by {heightOffset}");
             }
-            matrix[1, 3] += rotationOffset;
+            matrix[1, 3] += heightOffset;
             instances[i] = matrix;
         }
     }
