@@ -14,7 +14,7 @@ namespace Tides.Core;
 /// </summary>
 internal class TidesManager
 {
-    private static bool isWorldReady = false;
+    private static bool isWorldInitialized = false;
     private static bool _worldReady = false;
 
     internal static void Update()
@@ -24,9 +24,9 @@ internal class TidesManager
         if (!_worldReady) return;
         if (ZNet.instance != null)
         {
-            if (!isWorldReady)
+            if (!isWorldInitialized)
             {
-                isWorldReady = true;
+                isWorldInitialized = true;
                 Diagnostics.MasterSwitchOff();
                 PerformFullInitialization();
             }
@@ -34,7 +34,7 @@ internal class TidesManager
         else
         {
             // Cleared when ZNet is gone, so the next world initializes again.
-            isWorldReady = false;
+            isWorldInitialized = false;
         }
         TideSystem.UpdateTides();
         // Runs after UpdateTides so plants follow this frame's offset.
@@ -51,6 +51,6 @@ internal class TidesManager
     {
         _worldReady = ready;
         // Cleared when the world is left, so the next world initializes again.
-        if (!ready) isWorldReady = false;
+        if (!ready) isWorldInitialized = false;
     }
 }
