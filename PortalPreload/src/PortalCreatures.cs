@@ -86,7 +86,7 @@ internal static class PortalCreatures
         var local = Quaternion.Inverse(entry.EntryRotation) * (transform.position - entry.Opening.position);
         // Only the sideways offset carries over; height is set next from the portal bases, and
         // 0.05 keeps the body clear of the exit plane.
-        var position = PortalTraversal.ExitPoint(exit, new Vector2(local.x, 0f), radius + 0.05f);
+        var position = PortalTraversal.ExitPoint(exit, new Vector2(local.x, 0f), radius + PortalTraversal.ExitGap);
         position.y = exit.Portal.transform.position.y + (transform.position.y - entry.Portal.transform.position.y);
         var forward = Vector3.ProjectOnPlane(turn * transform.forward, Vector3.up);
         // If the forward vanishes after flattening, the current rotation is kept.

@@ -69,7 +69,7 @@ internal static class PortalItems
     private static void Traverse(ItemDrop item, Rigidbody body, PortalPreview entry, PortalPreview exit, Vector2 local, float radius)
     {
         var turn = PortalTraversal.Rotation(entry, exit);
-        var position = PortalTraversal.ExitPoint(exit, local, radius + 0.05f);
+        var position = PortalTraversal.ExitPoint(exit, local, radius + PortalTraversal.ExitGap);
         var rotation = turn * body.rotation;
         body.position = position;
         body.rotation = rotation;

@@ -58,7 +58,7 @@ internal static class PortalProjectiles
         transform.SetPositionAndRotation(PortalTraversal.Point(entry, exit, transform.position), turn * transform.rotation);
         proj.m_vel = turn * proj.m_vel;
         // The exit becomes the projectile's start point.
-        proj.m_startPoint = PortalTraversal.ExitPoint(exit, local, 0.05f);
+        proj.m_startPoint = PortalTraversal.ExitPoint(exit, local, PortalTraversal.ExitGap);
         proj.m_haveStartPoint = true;
         PortalTraversal.ClearTrails(proj);
         PortalPreloadPlugin.PortalPreloadLogger.LogDebug($"Projectile {proj.name} went through a portal, {entry.Opening.position} -> {exit.Opening.position}");
