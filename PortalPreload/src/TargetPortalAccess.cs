@@ -134,8 +134,8 @@ static class TargetPortalAccess
         for (var i = 0; i < players.Count; ++i)
         {
             if (players[i].m_userInfo.m_id.ToString().Replace("Steam_", "") != owner) continue;
-            var me = _groupRef.Invoke(null, new object[] { players[i] });
-            return _groupPlayers.Invoke(null, null) is System.Collections.IList list && list.Contains(me);
+            var ownerRef = _groupRef.Invoke(null, new object[] { players[i] });
+            return _groupPlayers.Invoke(null, null) is System.Collections.IList list && list.Contains(ownerRef);
         }
         return false;
     }
@@ -148,12 +148,12 @@ static class TargetPortalAccess
         if (!(bool)_guildsLoaded.Invoke(null, null)) return false;
         var guild = _ownGuild.Invoke(null, null);
         if (guild == null || _guildMembers.GetValue(guild) is not System.Collections.IDictionary members) return false;
-        var owners = _guildRefType;
-        var probe = Activator.CreateInstance(owners);
+        var refType = _guildRefType;
+        var probe = Activator.CreateInstance(refType);
         // The stored owner id was stripped, so "Steam_" is put back when no platform prefix is
         // left. For example "123" becomes "Steam_123", while "X_1" stays as it is.
-        AccessTools.Field(owners, "id").SetValue(probe, owner.Contains("_") ? owner : "Steam_" + owner);
-        AccessTools.Field(owners, "name").SetValue(probe, ownerName);
+        AccessTools.Field(refType, "id").SetValue(probe, owner.Contains("_") ? owner : "Steam_" + owner);
+        AccessTools.Field(refType, "name").SetValue(probe, ownerName);
         return members.Contains(probe);
     }
 }
