@@ -19,7 +19,7 @@ public class ForceActivePatches
     /// <summary>
     /// Only objects within 40 m of a destination are created.
     /// </summary>
-    const float CreateRangeSqr = 40f * 40f;
+    const float CreateRangeSqr = PortalPreloadPlugin.ObjectLoadRadius * PortalPreloadPlugin.ObjectLoadRadius;
 
     static readonly HashSet<ZoneSystem.SectorIndex> _visitedSectors = new();
     static readonly List<ZDO> _zdosToCreate = new();
