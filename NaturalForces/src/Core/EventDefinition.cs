@@ -33,11 +33,11 @@ namespace NaturalForces.Core
         public string PeakVanillaMusic;
         public bool AutoSchedule;
 
-        public EventDefinition(string id, string name, float wStorm, float wEnd, float wEerie, float wFire, float wBlood)
+        public EventDefinition(string id, string name, float wOmens, float wIntensify, float wPeak, float wFading, float wRecovery)
         {
             Id = id;
             Name = name;
-            _shares = new[] { wStorm, wEnd, wEerie, wFire, wBlood };
+            _shares = new[] { wOmens, wIntensify, wPeak, wFading, wRecovery };
         }
 
         public EventDefinition Fixed(float days) { _fixedDays = days; return this; }

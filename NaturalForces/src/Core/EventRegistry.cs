@@ -50,7 +50,7 @@ namespace NaturalForces.Core
         {
             // 0) Short test event – for trying things out (# naturalforces start test 1 fixed).
             Register(new EventDefinition("test", "Testevent (kurz)",
-                    wStorm: 0.2f, wEnd: 0.2f, wEerie: 0.2f, wFire: 0.2f, wBlood: 0.2f)
+                    wOmens: 0.2f, wIntensify: 0.2f, wPeak: 0.2f, wFading: 0.2f, wRecovery: 0.2f)
                 .Fixed(0.25f)
                 .WithAtmosphere(StormProfile())
                 .WithLightning(new LightningProfile())
@@ -58,7 +58,7 @@ namespace NaturalForces.Core
 
             // 1) Superstorm – the flagship, lightning included.
             Register(new EventDefinition("superstorm", "Supersturm",
-                    wStorm: 0.35f, wEnd: 0.2f, wEerie: 0.15f, wFire: 0.1f, wBlood: 0.2f)
+                    wOmens: 0.35f, wIntensify: 0.2f, wPeak: 0.15f, wFading: 0.1f, wRecovery: 0.2f)
                 .Seasons(NfSeason.Spring, NfSeason.Fall)
                 .WithAtmosphere(StormProfile())
                 .WithLightning(new LightningProfile())
@@ -67,7 +67,7 @@ namespace NaturalForces.Core
 
             // 2) Odin's Wrath – violet, overcast, thunderstorm.
             Register(new EventDefinition("odinswrath", "Odin's Wrath",
-                    wStorm: 0.4f, wEnd: 0.2f, wEerie: 0.1f, wFire: 0.1f, wBlood: 0.2f)
+                    wOmens: 0.4f, wIntensify: 0.2f, wPeak: 0.1f, wFading: 0.1f, wRecovery: 0.2f)
                 .Seasons(NfSeason.Winter)
                 .WithAtmosphere(new AtmosphereProfile
                 {
@@ -85,7 +85,7 @@ namespace NaturalForces.Core
 
             // 3) Great Blood Moon
             Register(new EventDefinition("bloodmoon", "Großer Blutmond",
-                    wStorm: 0.3f, wEnd: 0.15f, wEerie: 0.3f, wFire: 0.1f, wBlood: 0.15f)
+                    wOmens: 0.3f, wIntensify: 0.15f, wPeak: 0.3f, wFading: 0.1f, wRecovery: 0.15f)
                 .Seasons(NfSeason.Fall)
                 .StartWindow(0.43f, 0.50f)
                 .WithAtmosphere(new AtmosphereProfile
@@ -117,7 +117,7 @@ namespace NaturalForces.Core
 
             // 4) Eerie night – dense night fog, cold, no wind
             Register(new EventDefinition("eerienight", "Gruselnacht",
-                    wStorm: 0.3f, wEnd: 0.15f, wEerie: 0.3f, wFire: 0.1f, wBlood: 0.15f)
+                    wOmens: 0.3f, wIntensify: 0.15f, wPeak: 0.3f, wFading: 0.1f, wRecovery: 0.15f)
                 .Seasons(NfSeason.Fall, NfSeason.Winter)
                 .WithAtmosphere(new AtmosphereProfile
                 {
@@ -134,7 +134,7 @@ namespace NaturalForces.Core
 
             // 5) Fire storm – oranged, warm, scorching wind.
             Register(new EventDefinition("firestorm", "Feuersturm",
-                    wStorm: 0.3f, wEnd: 0.2f, wEerie: 0.15f, wFire: 0.1f, wBlood: 0.25f)
+                    wOmens: 0.3f, wIntensify: 0.2f, wPeak: 0.15f, wFading: 0.1f, wRecovery: 0.25f)
                 .Seasons(NfSeason.Summer)
                 .WithAtmosphere(new AtmosphereProfile
                 {
@@ -150,7 +150,7 @@ namespace NaturalForces.Core
 
             // 6) Supersturm with tidal surge (experimental).
             Register(new EventDefinition("stormsurge", "Supersturm mit Sturmflut",
-                    wStorm: 0.35f, wEnd: 0.2f, wEerie: 0.15f, wFire: 0.1f, wBlood: 0.2f)
+                    wOmens: 0.35f, wIntensify: 0.2f, wPeak: 0.15f, wFading: 0.1f, wRecovery: 0.2f)
                 .Seasons(NfSeason.Spring, NfSeason.Fall)
                 .WithAtmosphere(StormProfile())
                 .WithLightning(new LightningProfile()));
