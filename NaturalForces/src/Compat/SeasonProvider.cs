@@ -32,7 +32,7 @@ public struct SeasonInfo
 	/// <summary>
 	/// Example: day 21 of 40 gives 0.5, and day 1 gives 0.
 	/// </summary>
-	public float YearProgress => (YearLength <= 0) ? 0f : ((float)(DayOfYear - 1) / (float)YearLength);
+	public float YearProgress => (YearLength <= 0) ? 0f : ((float)(DayOfYear - 1) / YearLength);
 }
 
 /// <summary>
@@ -69,14 +69,14 @@ public static class SeasonProvider
 	/// </summary>
 	public static void Initialize()
 	{
-		SeasonsInstalled = Chainloader.PluginInfos.TryGetValue(SeasonsGuid, out var value);
+		SeasonsInstalled = Chainloader.PluginInfos.TryGetValue(SeasonsGuid, out var pluginInfo);
 		if (!SeasonsInstalled)
 		{
 			return;
 		}
 		try
 		{
-			Assembly assembly = value.Instance.GetType().Assembly;
+			Assembly assembly = pluginInfo.Instance.GetType().Assembly;
 			Type seasonsType = assembly.GetType("Seasons.Seasons");
 			Type stateType = assembly.GetType("Seasons.SeasonState");
 			_seasonEnum = ((seasonsType != null) ? seasonsType.GetNestedType("Season", BindingFlags.NonPublic | BindingFlags.Public) : null);
@@ -92,13 +92,13 @@ public static class SeasonProvider
 			if (_stateField == null || _getCurrentSeason == null || _getCurrentDay == null || _getDaysInSeason == null || _getYearLength == null || _getWorldDay == null)
 			{
 				_reflectionFailed = true;
-				Plugin.Log.LogWarning((object)"Seasons gefunden, aber die erwarteten Methoden fehlen (andere Version?). Nutze Fallback-Kalender.");
+				Plugin.Log.LogWarning("Seasons gefunden, aber die erwarteten Methoden fehlen (andere Version?). Nutze Fallback-Kalender.");
 			}
 		}
 		catch (Exception ex)
 		{
 			_reflectionFailed = true;
-			Plugin.Log.LogWarning((object)("Seasons-Anbindung fehlgeschlagen, nutze Fallback-Kalender: " + ex.Message));
+			Plugin.Log.LogWarning("Seasons-Anbindung fehlgeschlagen, nutze Fallback-Kalender: " + ex.Message);
 		}
 	}
 
@@ -121,7 +121,7 @@ public static class SeasonProvider
 			catch (Exception ex)
 			{
 				_reflectionFailed = true;
-				Plugin.Log.LogWarning((object)("Fehler beim Abfragen von Seasons, nutze ab jetzt Fallback: " + ex.Message));
+				Plugin.Log.LogWarning("Fehler beim Abfragen von Seasons, nutze ab jetzt Fallback: " + ex.Message);
 			}
 		}
 		return GetFallback();
@@ -129,45 +129,45 @@ public static class SeasonProvider
 
 	private static SeasonInfo GetFromSeasons()
 	{
-		object obj = _stateField.GetValue(null);
+		object state = _stateField.GetValue(null);
 		// A missing state object or a day or year length below 1 returns an invalid default.
-		if (obj == null)
+		if (state == null)
 		{
 			return default(SeasonInfo);
 		}
 		// The season index is cast to NfSeason, so the order in Seasons must match Spring, Summer,
 		// Fall, Winter.
-		int num = Convert.ToInt32(_getCurrentSeason.Invoke(obj, null));
-		int num2 = (int)_getCurrentDay.Invoke(obj, null);
-		int num3 = (int)_getYearLength.Invoke(obj, null);
-		int num4 = (int)_getWorldDay.Invoke(obj, null);
-		if (num2 <= 0 || num3 <= 0)
+		int seasonIndex = Convert.ToInt32(_getCurrentSeason.Invoke(state, null));
+		int dayInSeason = (int)_getCurrentDay.Invoke(state, null);
+		int yearLength = (int)_getYearLength.Invoke(state, null);
+		int worldDay = (int)_getWorldDay.Invoke(state, null);
+		if (dayInSeason <= 0 || yearLength <= 0)
 		{
 			return default(SeasonInfo);
 		}
 		// Day of year is the days of earlier seasons plus the current day, clamped to
 		// 1..YearLength: with 10-day seasons, Summer day 3 gives 13.
-		int num5 = 0;
-		for (int i = 0; i < num; i++)
+		int daysBefore = 0;
+		for (int i = 0; i < seasonIndex; i++)
 		{
-			num5 += (int)_getDaysInSeason.Invoke(obj, new object[1] { Enum.ToObject(_seasonEnum, i) });
+			daysBefore += (int)_getDaysInSeason.Invoke(state, new object[1] { Enum.ToObject(_seasonEnum, i) });
 		}
-		int num6 = (int)_getDaysInSeason.Invoke(obj, new object[1] { Enum.ToObject(_seasonEnum, num) });
-		int num7 = Math.Max(1, Math.Min(num3, num5 + num2));
+		int daysInSeason = (int)_getDaysInSeason.Invoke(state, new object[1] { Enum.ToObject(_seasonEnum, seasonIndex) });
+		int dayOfYear = Math.Max(1, Math.Min(yearLength, daysBefore + dayInSeason));
 		// Example: world day 93, day of year 13 and a length of 40 give (93 − 13) / 40 = 2, the
 		// third year. Negative results become 0.
-		int num8 = Math.Max(0, (int)Math.Round((double)(num4 - num7) / (double)num3));
+		int yearIndex = Math.Max(0, (int)Math.Round((double)(worldDay - dayOfYear) / yearLength));
 		return new SeasonInfo
 		{
 			Valid = true,
 			FromSeasonsMod = true,
-			Season = (NfSeason)num,
-			DayInSeason = num2,
-			DaysInSeason = num6,
-			DayOfYear = num7,
-			YearLength = num3,
-			YearIndex = num8,
-			WorldDay = num4
+			Season = (NfSeason)seasonIndex,
+			DayInSeason = dayInSeason,
+			DaysInSeason = daysInSeason,
+			DayOfYear = dayOfYear,
+			YearLength = yearLength,
+			YearIndex = yearIndex,
+			WorldDay = worldDay
 		};
 	}
 
@@ -177,22 +177,22 @@ public static class SeasonProvider
 	/// </summary>
 	private static SeasonInfo GetFallback()
 	{
-		int num = Math.Max(1, Plugin.FallbackDaysPerSeason.Value);
-		int num2 = num * 4;
-		int num3 = ((!((UnityEngine.Object)(object)EnvMan.instance != null)) ? 1 : Math.Max(1, EnvMan.instance.GetDay()));
-		int num4 = (num3 - 1) % num2 + 1;
-		int num5 = (num4 - 1) / num;
+		int daysPerSeason = Math.Max(1, Plugin.FallbackDaysPerSeason.Value);
+		int yearLength = daysPerSeason * 4;
+		int worldDay = ((!(EnvMan.instance != null)) ? 1 : Math.Max(1, EnvMan.instance.GetDay()));
+		int dayOfYear = (worldDay - 1) % yearLength + 1;
+		int seasonIndex = (dayOfYear - 1) / daysPerSeason;
 		return new SeasonInfo
 		{
-			Valid = (UnityEngine.Object)(object)EnvMan.instance != null,
+			Valid = EnvMan.instance != null,
 			FromSeasonsMod = false,
-			Season = (NfSeason)num5,
-			DayInSeason = (num4 - 1) % num + 1,
-			DaysInSeason = num,
-			DayOfYear = num4,
-			YearLength = num2,
-			YearIndex = (num3 - 1) / num2,
-			WorldDay = num3
+			Season = (NfSeason)seasonIndex,
+			DayInSeason = (dayOfYear - 1) % daysPerSeason + 1,
+			DaysInSeason = daysPerSeason,
+			DayOfYear = dayOfYear,
+			YearLength = yearLength,
+			YearIndex = (worldDay - 1) / yearLength,
+			WorldDay = worldDay
 		};
 	}
 
@@ -205,17 +205,17 @@ public static class SeasonProvider
 		{
 			try
 			{
-				object obj = _stateField.GetValue(null);
-				if (obj != null)
+				object state = _stateField.GetValue(null);
+				if (state != null)
 				{
-					int num = 1;
+					int first = 1;
 					for (int i = 0; i < (int)season; i++)
 					{
-						num += (int)_getDaysInSeason.Invoke(obj, new object[1] { Enum.ToObject(_seasonEnum, i) });
+						first += (int)_getDaysInSeason.Invoke(state, new object[1] { Enum.ToObject(_seasonEnum, i) });
 					}
-					int num2 = (int)_getDaysInSeason.Invoke(obj, new object[1] { Enum.ToObject(_seasonEnum, (int)season) });
-					start = num;
-					end = num + num2 - 1;
+					int days = (int)_getDaysInSeason.Invoke(state, new object[1] { Enum.ToObject(_seasonEnum, (int)season) });
+					start = first;
+					end = first + days - 1;
 				}
 			}
 			catch
