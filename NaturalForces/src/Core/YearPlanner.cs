@@ -6,7 +6,6 @@ using System.Linq;
 using NaturalForces.Compat;
 using NaturalForces.Patches;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace NaturalForces.Core;
 
@@ -57,7 +56,7 @@ public static class YearPlanner
 	/// </summary>
 	public static void Tick()
 	{
-		if ((Object)(object)ZNet.instance == null || !ZNet.instance.IsServer() || (object)ZNet.World == null)
+		if (ZNet.instance == null || !ZNet.instance.IsServer() || ZNet.World == null)
 		{
 			// Dropping the plan forces a reload from file once a world is served again.
 			if (_plan != null)
@@ -73,12 +72,12 @@ public static class YearPlanner
 			EventDirector.StateChanged += OnStateChanged;
 			_subscribed = true;
 		}
-		string text = WorldKey();
+		string worldKey = WorldKey();
 		// On a new or changed world, the saved plan is loaded and a saved running event resumed
 		// before any new planning.
-		if (_plan == null || _worldKey != text)
+		if (_plan == null || _worldKey != worldKey)
 		{
-			_worldKey = text;
+			_worldKey = worldKey;
 			_plan = Load();
 			RestoreActiveEvent();
 		}
@@ -119,21 +118,21 @@ public static class YearPlanner
 		_plan.Done = false;
 		_plan.WaitingSinceWorldDay = -1;
 		_plan.EventId = "";
-		List<EventDefinition> list = (from e in EventRegistry.All
+		List<EventDefinition> autoEvents = (from e in EventRegistry.All
 			where e.AutoSchedule
 			select e).ToList();
 		// Without automatic events, the year is marked done with no event.
-		if (list.Count == 0)
+		if (autoEvents.Count == 0)
 		{
 			_plan.Done = true;
 			Save();
 			return;
 		}
 		// Example: a chance of 0.25 skips the year in about three of four rolls.
-		if (!reroll && _rng.NextDouble() > (double)Plugin.YearlyEventChance.Value)
+		if (!reroll && _rng.NextDouble() > Plugin.YearlyEventChance.Value)
 		{
 			_plan.Done = true;
-			Plugin.Log.LogInfo((object)$"Jahr {info.YearIndex + 1}: kein Naturereignis (Zufall).");
+			Plugin.Log.LogInfo($"Jahr {info.YearIndex + 1}: kein Naturereignis (Zufall).");
 			Save();
 			return;
 		}
@@ -141,20 +140,20 @@ public static class YearPlanner
 		int earliestAllowed = info.DayOfYear + 2;
 		// Picks an event that still has a window, then one of its windows, then a day inside it,
 		// each uniformly. Next's upper bound is exclusive, hence the +1.
-		List<(EventDefinition, List<(int, int)>)> list2 = (from x in list.Select((EventDefinition d) => (d: d, windows: RemainingWindows(info, d, earliestAllowed)))
+		List<(EventDefinition, List<(int, int)>)> withWindows = (from x in autoEvents.Select((EventDefinition d) => (d: d, windows: RemainingWindows(info, d, earliestAllowed)))
 			where x.windows.Count > 0
 			select x).ToList();
-		if (list2.Count > 0)
+		if (withWindows.Count > 0)
 		{
-			(EventDefinition, List<(int, int)>) tuple = list2[_rng.Next(list2.Count)];
-			EventDefinition item = tuple.Item1;
-			(int, int) tuple2 = tuple.Item2[_rng.Next(tuple.Item2.Count)];
-			_plan.EarliestDay = _rng.Next(tuple2.Item1, tuple2.Item2 + 1);
-			_plan.EventId = item.Id;
+			(EventDefinition, List<(int, int)>) choice = withWindows[_rng.Next(withWindows.Count)];
+			EventDefinition def = choice.Item1;
+			(int, int) window = choice.Item2[_rng.Next(choice.Item2.Count)];
+			_plan.EarliestDay = _rng.Next(window.Item1, window.Item2 + 1);
+			_plan.EventId = def.Id;
 		}
 		else if (earliestAllowed <= info.YearLength)
 		{
-			EventDefinition eventDefinition = list[_rng.Next(list.Count)];
+			EventDefinition eventDefinition = autoEvents[_rng.Next(autoEvents.Count)];
 			_plan.EarliestDay = _rng.Next(earliestAllowed, info.YearLength + 1);
 			_plan.EventId = eventDefinition.Id;
 		}
@@ -162,11 +161,11 @@ public static class YearPlanner
 		{
 			// Today plus two already lies past the year's end, so the event is recorded but the
 			// year counts as done.
-			EventDefinition eventDefinition2 = list[_rng.Next(list.Count)];
-			_plan.EventId = eventDefinition2.Id;
+			EventDefinition eventDefinition = autoEvents[_rng.Next(autoEvents.Count)];
+			_plan.EventId = eventDefinition.Id;
 			_plan.Done = true;
 		}
-		Plugin.Log.LogInfo((object)((!_plan.Done) ? $"Jahr {info.YearIndex + 1}: '{_plan.EventId}' frühestens an Jahrestag {_plan.EarliestDay} ({DescribeDay(info, _plan.EarliestDay)})." : $"Jahr {info.YearIndex + 1}: kein Termin mehr frei."));
+		Plugin.Log.LogInfo((!_plan.Done) ? $"Jahr {info.YearIndex + 1}: '{_plan.EventId}' frühestens an Jahrestag {_plan.EarliestDay} ({DescribeDay(info, _plan.EarliestDay)})." : $"Jahr {info.YearIndex + 1}: kein Termin mehr frei.");
 		Save();
 	}
 
@@ -177,25 +176,25 @@ public static class YearPlanner
 	/// </summary>
 	private static List<(int, int)> RemainingWindows(SeasonInfo info, EventDefinition def, int earliest)
 	{
-		List<NfSeason> list = ((def.PreferredSeasons.Count <= 0) ? new List<NfSeason>
+		List<NfSeason> seasons = ((def.PreferredSeasons.Count <= 0) ? new List<NfSeason>
 		{
 			NfSeason.Spring,
 			NfSeason.Summer,
 			NfSeason.Fall,
 			NfSeason.Winter
 		} : def.PreferredSeasons.ToList());
-		List<(int, int)> list2 = new List<(int, int)>();
-		foreach (NfSeason item in list)
+		List<(int, int)> windows = new List<(int, int)>();
+		foreach (NfSeason season in seasons)
 		{
-			SeasonBounds(info, item, out var start, out var end);
+			SeasonBounds(info, season, out var start, out var end);
 			start = Math.Max(start + 1, earliest);
 			end--;
 			if (start <= end && start <= info.YearLength)
 			{
-				list2.Add((start, Math.Min(end, info.YearLength)));
+				windows.Add((start, Math.Min(end, info.YearLength)));
 			}
 		}
-		return list2;
+		return windows;
 	}
 
 	private static void SeasonBounds(SeasonInfo info, NfSeason season, out int start, out int end)
@@ -203,10 +202,10 @@ public static class YearPlanner
 		// The fallback splits the year into quarters, with Winter (3) taking the remainder; a
 		// length of 42 gives 1–10, 11–20, 21–30 and 31–42. Bounds from Seasons replace these when
 		// available.
-		int num = Math.Max(1, info.YearLength / 4);
-		int num2 = (int)season;
-		start = num2 * num + 1;
-		end = ((num2 != 3) ? ((num2 + 1) * num) : info.YearLength);
+		int quarter = Math.Max(1, info.YearLength / 4);
+		int index = (int)season;
+		start = index * quarter + 1;
+		end = ((index != 3) ? ((index + 1) * quarter) : info.YearLength);
 		if (info.FromSeasonsMod)
 		{
 			SeasonProvider.TryGetSeasonBounds(season, ref start, ref end);
@@ -215,12 +214,12 @@ public static class YearPlanner
 
 	private static string DescribeDay(SeasonInfo info, int dayOfYear)
 	{
-		foreach (NfSeason item in Enum.GetValues(typeof(NfSeason)))
+		foreach (NfSeason season in Enum.GetValues(typeof(NfSeason)))
 		{
-			SeasonBounds(info, item, out var start, out var end);
+			SeasonBounds(info, season, out var start, out var end);
 			if (dayOfYear >= start && dayOfYear <= end)
 			{
-				return $"{item.GermanName()} Tag {dayOfYear - start + 1}";
+				return $"{season.GermanName()} Tag {dayOfYear - start + 1}";
 			}
 		}
 		return "?";
@@ -254,14 +253,14 @@ public static class YearPlanner
 		}
 		// Counted in world days since the last automatic event ended; events started otherwise do
 		// not count.
-		int num = info.WorldDay - _plan.LastAutoEndWorldDay;
-		if (num < Plugin.MinDaysBetweenEvents.Value)
+		int daysSinceAutoEnd = info.WorldDay - _plan.LastAutoEndWorldDay;
+		if (daysSinceAutoEnd < Plugin.MinDaysBetweenEvents.Value)
 		{
-			_lastBlocker = $"Pause seit dem letzten Event ({num}/{Plugin.MinDaysBetweenEvents.Value} Tage)";
+			_lastBlocker = $"Pause seit dem letzten Event ({daysSinceAutoEnd}/{Plugin.MinDaysBetweenEvents.Value} Tage)";
 			return;
 		}
-		List<Vector3> list = PlayerPositions();
-		if (list.Count == 0)
+		List<Vector3> positions = PlayerPositions();
+		if (positions.Count == 0)
 		{
 			_lastBlocker = "kein Spieler in der Welt";
 			return;
@@ -273,13 +272,13 @@ public static class YearPlanner
 		}
 		// Without EnvMan, the day fraction is taken as 0.3. Per-event start times override the
 		// config window, and both bounds are inclusive.
-		float num2 = ((!((Object)(object)EnvMan.instance != null)) ? 0.3f : EnvMan.instance.GetDayFraction());
-		bool flag = EnvMan.IsDaylight() || EnvMan.IsDay();
-		float num3 = def.StartTimeMin ?? Plugin.StartDayFractionMin.Value;
-		float num4 = def.StartTimeMax ?? Plugin.StartDayFractionMax.Value;
-		if (!flag || num2 < num3 || num2 > num4)
+		float dayFraction = ((!(EnvMan.instance != null)) ? 0.3f : EnvMan.instance.GetDayFraction());
+		bool daylight = EnvMan.IsDaylight() || EnvMan.IsDay();
+		float startMin = def.StartTimeMin ?? Plugin.StartDayFractionMin.Value;
+		float startMax = def.StartTimeMax ?? Plugin.StartDayFractionMax.Value;
+		if (!daylight || dayFraction < startMin || dayFraction > startMax)
 		{
-			_lastBlocker = $"warte auf die passende helle Tageszeit (jetzt {num2:0.00}, Start zwischen {num3:0.00} und {num4:0.00})";
+			_lastBlocker = $"warte auf die passende helle Tageszeit (jetzt {dayFraction:0.00}, Start zwischen {startMin:0.00} und {startMax:0.00})";
 			return;
 		}
 		// The waiting clock starts at the first check that reaches the weather step. It is saved,
@@ -291,21 +290,21 @@ public static class YearPlanner
 		}
 		// Example: waiting since world day 100 with a patience of 3 allows any weather from day
 		// 103.
-		bool flag2 = info.WorldDay - _plan.WaitingSinceWorldDay >= Plugin.NiceWeatherPatienceDays.Value;
-		if (Plugin.RequireNiceWeather.Value && !flag2)
+		bool patienceOver = info.WorldDay - _plan.WaitingSinceWorldDay >= Plugin.NiceWeatherPatienceDays.Value;
+		if (Plugin.RequireNiceWeather.Value && !patienceOver)
 		{
 			// Every player must stand in nice weather; one player in bad weather blocks the start.
-			foreach (Vector3 item in list)
+			foreach (Vector3 pos in positions)
 			{
-				string text = VanillaEnvironmentAt(item, out var nice);
+				string env = VanillaEnvironmentAt(pos, out var nice);
 				if (!nice)
 				{
-					_lastBlocker = "warte auf schönes Wetter (gerade: " + text + ")";
+					_lastBlocker = "warte auf schönes Wetter (gerade: " + env + ")";
 					return;
 				}
 			}
 		}
-		Plugin.Log.LogInfo((object)$"Automatischer Start: '{def.Id}' (Jahr {info.YearIndex + 1}, {DescribeDay(info, info.DayOfYear)}).");
+		Plugin.Log.LogInfo($"Automatischer Start: '{def.Id}' (Jahr {info.YearIndex + 1}, {DescribeDay(info, info.DayOfYear)}).");
 		// Saved before StartAuto, so a StateChanged raised by the start sees the event as
 		// automatic, and a restart does not start this year's event again.
 		_plan.Done = true;
@@ -320,9 +319,9 @@ public static class YearPlanner
 		List<Vector3> list = new List<Vector3>();
 		// On a non-dedicated host the local player counts too; peers count only once their
 		// character exists.
-		if (!ZNet.instance.IsDedicated() && (Object)(object)Player.m_localPlayer != null)
+		if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)
 		{
-			list.Add(((Component)Player.m_localPlayer).transform.position);
+			list.Add(Player.m_localPlayer.transform.position);
 		}
 		foreach (ZNetPeer peer in ZNet.instance.GetPeers())
 		{
@@ -342,18 +341,18 @@ public static class YearPlanner
 	{
 		nice = true;
 		EnvMan instance = EnvMan.instance;
-		if ((Object)(object)instance == null || (object)WorldGenerator.instance == null)
+		if (instance == null || WorldGenerator.instance == null)
 		{
 			return "?";
 		}
 		BiomeSector biomeSector = WorldGenerator.instance.GetBiomeSector(pos, registerBiomeSector: false);
 		long timeSeconds = (long)ZNet.instance.GetTimeSeconds();
-		long num = timeSeconds / Math.Max(1L, instance.m_environmentDuration);
+		long period = timeSeconds / Math.Max(1L, instance.m_environmentDuration);
 		// Unity Random is seeded with the period index (game seconds divided by environment
 		// duration), so the pick stays the same throughout a period. The global Random state is
 		// restored afterwards for other users of UnityEngine.Random.
 		UnityEngine.Random.State state = UnityEngine.Random.state;
-		UnityEngine.Random.InitState((int)num);
+		UnityEngine.Random.InitState((int)period);
 		EnvSetup envSetup = null;
 		List<EnvEntry> availableEnvironments = instance.GetAvailableEnvironments(biomeSector);
 		if (availableEnvironments != null && availableEnvironments.Count > 0)
@@ -365,17 +364,17 @@ public static class YearPlanner
 		{
 			return "?";
 		}
-		string text = envSetup.m_name ?? "";
-		string text2 = text.ToLowerInvariant();
+		string name = envSetup.m_name ?? "";
+		string lowerName = name.ToLowerInvariant();
 		// Nice means dry, day fog below 0.01, maximum wind below 0.85, and a name without any of
 		// these words, compared in lower case.
-		nice = !envSetup.m_isWet && envSetup.m_fogDensityDay < 0.01f && envSetup.m_windMax < 0.85f && !text2.Contains("storm") && !text2.Contains("thunder") && !text2.Contains("rain") && !text2.Contains("mist") && !text2.Contains("snow") && !text2.Contains("dark");
-		return text;
+		nice = !envSetup.m_isWet && envSetup.m_fogDensityDay < 0.01f && envSetup.m_windMax < 0.85f && !lowerName.Contains("storm") && !lowerName.Contains("thunder") && !lowerName.Contains("rain") && !lowerName.Contains("mist") && !lowerName.Contains("snow") && !lowerName.Contains("dark");
+		return name;
 	}
 
 	private static void OnStateChanged(EventState old, EventState next)
 	{
-		if (_plan == null || (Object)(object)ZNet.instance == null || !ZNet.instance.IsServer())
+		if (_plan == null || ZNet.instance == null || !ZNet.instance.IsServer())
 		{
 			return;
 		}
@@ -416,13 +415,13 @@ public static class YearPlanner
 			EventState eventState = EventState.Read(new ZPackage(_plan.ActiveState));
 			if (eventState != null && eventState.IsActive && eventState.Definition != null)
 			{
-				Plugin.Log.LogInfo((object)$"Laufendes Event '{eventState.EventId}' (Phase {eventState.Phase.Letter()}) wird nach dem Neustart fortgesetzt.");
+				Plugin.Log.LogInfo($"Laufendes Event '{eventState.EventId}' (Phase {eventState.Phase.Letter()}) wird nach dem Neustart fortgesetzt.");
 				EventDirector.Restore(eventState);
 			}
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("Gespeichertes Event konnte nicht fortgesetzt werden: " + ex.Message));
+			Plugin.Log.LogWarning("Gespeichertes Event konnte nicht fortgesetzt werden: " + ex.Message);
 		}
 	}
 
@@ -433,8 +432,8 @@ public static class YearPlanner
 			return "Planer noch nicht bereit (Welt lädt?).";
 		}
 		SeasonInfo info = SeasonProvider.Get();
-		string text = ((args.Length < 2) ? "" : args[1].ToLowerInvariant());
-		switch (text)
+		string sub = ((args.Length < 2) ? "" : args[1].ToLowerInvariant());
+		switch (sub)
 		{
 		case "reroll":
 			if (!info.Valid)
@@ -498,13 +497,13 @@ public static class YearPlanner
 
 	private static string WorldKey()
 	{
-		string text = ZNet.instance.GetWorldName() ?? "world";
-		foreach (char value in Path.GetInvalidFileNameChars())
+		string name = ZNet.instance.GetWorldName() ?? "world";
+		foreach (char invalid in Path.GetInvalidFileNameChars())
 		{
-			text = text.Replace(value, '_');
+			name = name.Replace(invalid, '_');
 		}
 		// The world UID keeps worlds with the same name in separate files.
-		return $"{text}_{ZNet.instance.GetWorldUID()}";
+		return $"{name}_{ZNet.instance.GetWorldUID()}";
 	}
 
 	private static string FilePath => Path.Combine(Path.Combine(BepInEx.Paths.ConfigPath, "NaturalForces"), _worldKey + ".txt");
@@ -537,7 +536,7 @@ public static class YearPlanner
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("Jahresplan konnte nicht gespeichert werden: " + ex.Message));
+			Plugin.Log.LogWarning("Jahresplan konnte nicht gespeichert werden: " + ex.Message);
 		}
 	}
 
@@ -551,53 +550,52 @@ public static class YearPlanner
 				return plan;
 			}
 			CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-			string[] array = File.ReadAllLines(FilePath);
-			foreach (string text in array)
+			foreach (string line in File.ReadAllLines(FilePath))
 			{
 				// The key ends at the first '=', so the Base64 '=' padding of activeState stays in
 				// the value. Comment lines, lines without a key and unknown keys are skipped, and
 				// missing keys keep the Plan defaults.
-				int num = text.IndexOf('=');
-				if (text.StartsWith("#") || num <= 0)
+				int separator = line.IndexOf('=');
+				if (line.StartsWith("#") || separator <= 0)
 				{
 					continue;
 				}
-				string text2 = text.Substring(0, num).Trim();
-				string text3 = text.Substring(num + 1).Trim();
-				switch (text2)
+				string key = line.Substring(0, separator).Trim();
+				string value = line.Substring(separator + 1).Trim();
+				switch (key)
 				{
 				case "year":
 					// A value that int.TryParse rejects becomes 0, not the field's default.
-					int.TryParse(text3, NumberStyles.Integer, invariantCulture, out plan.Year);
+					int.TryParse(value, NumberStyles.Integer, invariantCulture, out plan.Year);
 					break;
 				case "event":
-					plan.EventId = text3;
+					plan.EventId = value;
 					break;
 				case "earliestDay":
-					int.TryParse(text3, NumberStyles.Integer, invariantCulture, out plan.EarliestDay);
+					int.TryParse(value, NumberStyles.Integer, invariantCulture, out plan.EarliestDay);
 					break;
 				case "done":
-					plan.Done = text3 == "1";
+					plan.Done = value == "1";
 					break;
 				case "waitingSince":
-					int.TryParse(text3, NumberStyles.Integer, invariantCulture, out plan.WaitingSinceWorldDay);
+					int.TryParse(value, NumberStyles.Integer, invariantCulture, out plan.WaitingSinceWorldDay);
 					break;
 				case "lastAutoEnd":
-					int.TryParse(text3, NumberStyles.Integer, invariantCulture, out plan.LastAutoEndWorldDay);
+					int.TryParse(value, NumberStyles.Integer, invariantCulture, out plan.LastAutoEndWorldDay);
 					break;
 				case "activeIsAuto":
-					plan.ActiveIsAuto = text3 == "1";
+					plan.ActiveIsAuto = value == "1";
 					break;
 				case "activeState":
-					plan.ActiveState = text3;
+					plan.ActiveState = value;
 					break;
 				}
 			}
-			Plugin.Log.LogInfo((object)$"Jahresplan geladen: Jahr {plan.Year + 1}, Event '{plan.EventId}', frühestens Tag {plan.EarliestDay}, erledigt: {plan.Done}.");
+			Plugin.Log.LogInfo($"Jahresplan geladen: Jahr {plan.Year + 1}, Event '{plan.EventId}', frühestens Tag {plan.EarliestDay}, erledigt: {plan.Done}.");
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("Jahresplan konnte nicht gelesen werden: " + ex.Message));
+			Plugin.Log.LogWarning("Jahresplan konnte nicht gelesen werden: " + ex.Message);
 		}
 		return plan;
 	}
