@@ -24,13 +24,13 @@ internal static class FarLandsCompat
 	/// </summary>
 	public static void Apply(Harmony harmony)
 	{
-		if (!Chainloader.PluginInfos.TryGetValue(Guid, out var value))
+		if (!Chainloader.PluginInfos.TryGetValue(Guid, out var pluginInfo))
 		{
 			return;
 		}
 		try
 		{
-			Type type = value.Instance.GetType().Assembly.GetType("ValheimMods.Shared.Visibility");
+			Type type = pluginInfo.Instance.GetType().Assembly.GetType("ValheimMods.Shared.Visibility");
 			MethodInfo methodInfo = ((type != null) ? AccessTools.Method(type, "Of", new Type[3]
 			{
 				typeof(float),
@@ -39,15 +39,15 @@ internal static class FarLandsCompat
 			}) : null);
 			if (methodInfo == null)
 			{
-				Plugin.Log.LogWarning((object)"FarLands gefunden, aber Visibility.Of fehlt (andere Version?) – Event-Nebel wird von FarLands ausgedünnt.");
+				Plugin.Log.LogWarning("FarLands gefunden, aber Visibility.Of fehlt (andere Version?) – Event-Nebel wird von FarLands ausgedünnt.");
 				return;
 			}
-			harmony.Patch((MethodBase)methodInfo, (HarmonyMethod)null, new HarmonyMethod(typeof(FarLandsCompat), "OfPostfix"));
-			Plugin.Log.LogInfo((object)"FarLands-Anbindung aktiv: Event-Nebel wird nicht ausgedünnt.");
+			harmony.Patch(methodInfo, null, new HarmonyMethod(typeof(FarLandsCompat), "OfPostfix"));
+			Plugin.Log.LogInfo("FarLands-Anbindung aktiv: Event-Nebel wird nicht ausgedünnt.");
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogWarning((object)("FarLands-Anbindung fehlgeschlagen: " + ex.Message));
+			Plugin.Log.LogWarning("FarLands-Anbindung fehlgeschlagen: " + ex.Message);
 		}
 	}
 
