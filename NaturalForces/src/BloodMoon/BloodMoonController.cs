@@ -274,9 +274,9 @@ public static class BloodMoonController
         {
             var parts = raw.Trim().Split(':');
             if (parts.Length == 0 || parts[0].Length == 0) continue;
-            int t = 0;
+            int t = StarLevelCompat.Major;
             // Entries are "name" or "name:type"; a missing or unknown type counts as Major.
-            if (parts.Length > 1) { string d = parts[1].Trim().ToLowerInvariant(); t = d == "minor" ? StarLevelCompat.Minor : d == "boss" ? StarLevelCompat.Boss : 0; }
+            if (parts.Length > 1) { string d = parts[1].Trim().ToLowerInvariant(); t = d == "minor" ? StarLevelCompat.Minor : d == "boss" ? StarLevelCompat.Boss : StarLevelCompat.Major; }
             list.Add((parts[0].Trim(), t));
         }
         return list;

@@ -374,7 +374,7 @@ namespace NaturalForces.Hazards
             pkg.Write(kind);
             pkg.Write(pos);
             // Target 0 routes the effect to every peer, this client included.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcStrikeFx, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcStrikeFx, pkg);
         }
     }
 }

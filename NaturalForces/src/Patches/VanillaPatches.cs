@@ -50,7 +50,7 @@ namespace NaturalForces.Patches
 
 	[HarmonyPatch(typeof(EnvMan), "SetEnv")]
 	[HarmonyBefore("ru.ivest.farlands.fog")]
-	[HarmonyPriority(600)]
+	[HarmonyPriority(Priority.High)]
 	internal static class EnvMan_SetEnv_Patch
 	{
 		/// <summary>
