@@ -28,7 +28,7 @@ namespace NaturalForces.Hazards
         }
 
         /// <param name="progress">0..1 within the phase (EventState.PhaseProgress).</param>
-        /// <param name="amount">Global multiplier from the config (nf.lightning.Amount).</param>
+        /// <param name="amount">Global multiplier from the config (Hazards/LightningAmount).</param>
         public Rates For(EventPhase phase, float progress, float amount)
         {
             Rates r = new Rates();

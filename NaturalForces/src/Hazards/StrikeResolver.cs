@@ -13,8 +13,8 @@ namespace NaturalForces.Hazards
     /// damage near the local player. Gusts fell a tree downwind.
     ///
     /// A targeted strike only hits the PLAYER when several things are true:
-    ///  - the player had enough near-miss warnings (nf.lightning.NearMissesBeforeHit);
-    ///  - the player was outdoors long enough (nf.lightning.ExposureBeforeHit);
+    ///  - the player had enough near-miss warnings (Hazards/NearMissesBeforeHit);
+    ///  - the player was outdoors long enough (Hazards/ExposureBeforeHit);
     ///  - the ELMSFEUER effect was visible long enough.
     /// Before that, targeted strikes land just outside the damage radius. Cover protects
     /// the player.
