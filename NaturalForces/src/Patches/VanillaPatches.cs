@@ -43,8 +43,8 @@ namespace NaturalForces.Patches
 			if (!string.IsNullOrEmpty(__instance.m_debugEnv)) return;
 			Player p = Player.m_localPlayer;
 			if (p != null && (p.InIntro() || p.InInterior())) return;
-			string fog = RandEventSystem.instance != null ? RandEventSystem.instance.GetEnvOverride() : null;
-			if (string.IsNullOrEmpty(__result) || __result == fog) __result = desired;
+			string eventEnv = RandEventSystem.instance != null ? RandEventSystem.instance.GetEnvOverride() : null;
+			if (string.IsNullOrEmpty(__result) || __result == eventEnv) __result = desired;
 		}
 	}
 
