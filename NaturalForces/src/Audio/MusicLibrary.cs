@@ -67,8 +67,7 @@ public static class MusicLibrary
 
         music = new EventMusic { State = LoadState.Loading };
         _cache[eventId] = music;
-        int generation = _generation;
-        Plugin.Instance.StartCoroutine(LoadEvent(eventId, music, generation));
+        Plugin.Instance.StartCoroutine(LoadEvent(eventId, music, _generation));
         return null;
     }
 
