@@ -20,8 +20,7 @@ public class ItemDrop : MonoBehaviour
 
         public ItemData Clone()
         {
-            var copy = (ItemData)MemberwiseClone();
-            return copy;
+            return (ItemData)MemberwiseClone();
         }
 
         [Serializable]
