@@ -77,7 +77,7 @@ public class ZNetScene : MonoBehaviour
     public bool OutsideActiveArea(Vector3 point, Vector2s refCenterZone)
     {
         var center = ZoneSystem.GetZonePos(refCenterZone);
-        float half = (ZoneSystem.instance.m_activeArea + 0.5f) * 64f;
+        float half = (ZoneSystem.instance.m_activeArea + 0.5f) * ZoneSystem.instance.m_zoneSize;
         return Mathf.Abs(point.x - center.x) > half || Mathf.Abs(point.z - center.z) > half;
     }
 
