@@ -57,7 +57,7 @@ namespace PortalPreload.Tests
         private static float Land()
         {
             float t = 0f;
-            for (; P.IsTeleporting() && t < 12f; t += 0.02f) FrameLoop.Step();
+            for (; P.IsTeleporting() && t < 12f; t += FrameLoop.FrameSeconds) FrameLoop.Step();
             return t;
         }
 
