@@ -16,7 +16,7 @@ namespace ExtraPiles.Tests
         private static GameObject Pile(string id) => ZNetScene.instance.GetPrefab("MS_container_" + id + "_pile");
 
         [Fact]
-        public void J1_ElevenPilesAreClonedFromTheStonePileAndJoinTheHammer()
+        public void ElevenPilesAreClonedFromTheStonePileAndJoinTheHammer()
         {
             Assert.Contains("[ExtraPiles] created 11 dynamic piles", TestHost.Log);
             var copper = Pile("Copper").GetComponent<Piece>();
@@ -32,7 +32,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J1_J3_MissingPrefabsSkipOnePileOrTheSwampMaterial()
+        public void MissingPrefabsSkipOnePileOrTheSwampMaterial()
         {
             string output = TestHost.RunHost("", "--without", "Tin", "--without", "SwampTree1_log");
             Assert.Contains("[ExtraPiles] skipped Tin: prefab not found", output);
@@ -41,7 +41,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J1_WithoutTheDynamicStoragePilesInstanceNoPileIsBuilt()
+        public void WithoutTheDynamicStoragePilesInstanceNoPileIsBuilt()
         {
             var instance = typeof(DynamicStoragePiles.DynamicStoragePiles).GetProperty("Instance");
             var saved = instance.GetValue(null);
@@ -58,7 +58,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J2_StackIsBuiltFromTheItemModelAndShowsMoreWhenFilled()
+        public void StackIsBuiltFromTheItemModelAndShowsMoreWhenFilled()
         {
             GameHost.Run("spawn MS_container_Iron_pile");
             var pile = Object.FindObjectsOfType<Container>().Single(c => c.name == "MS_container_Iron_pile(Clone)");
@@ -79,7 +79,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J3_ElderBarkIsSplitIntoBarkAndHollowAndLiesHollowSideUp()
+        public void ElderBarkIsSplitIntoBarkAndHollowAndLiesHollowSideUp()
         {
             var stack = Pile("ElderBark").GetComponentInChildren<VisualStack>(true);
             Assert.Equal(18, stack.stackMeshes.Count);
@@ -91,7 +91,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J3_AnUnreadableModelIsNotSplit()
+        public void AnUnreadableModelIsNotSplit()
         {
             var mesh = Object.Instantiate(ObjectDB.instance.GetItemPrefab("ElderBark").GetComponentInChildren<MeshFilter>(true).sharedMesh);
             mesh.UploadMeshData(true);
@@ -100,7 +100,7 @@ namespace ExtraPiles.Tests
         }
 
         [Fact]
-        public void J4_J5_StacksOfAPileItemAreHiddenAndLendTheirIcon()
+        public void StacksOfAPileItemAreHiddenAndLendTheirIcon()
         {
             var big = ZNetScene.instance.GetPrefab("silver_stack").GetComponent<Piece>();
             Assert.False(big.m_enabled);
