@@ -179,7 +179,7 @@ public static class SeasonProvider
 	{
 		int daysPerSeason = Math.Max(1, Plugin.FallbackDaysPerSeason.Value);
 		int yearLength = daysPerSeason * 4;
-		int worldDay = ((!(EnvMan.instance != null)) ? 1 : Math.Max(1, EnvMan.instance.GetDay()));
+		int worldDay = ((EnvMan.instance == null) ? 1 : Math.Max(1, EnvMan.instance.GetDay()));
 		int dayOfYear = (worldDay - 1) % yearLength + 1;
 		int seasonIndex = (dayOfYear - 1) / daysPerSeason;
 		return new SeasonInfo

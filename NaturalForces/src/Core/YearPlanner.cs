@@ -272,7 +272,7 @@ public static class YearPlanner
 		}
 		// Without EnvMan, the day fraction is taken as 0.3. Per-event start times override the
 		// config window, and both bounds are inclusive.
-		float dayFraction = ((!(EnvMan.instance != null)) ? 0.3f : EnvMan.instance.GetDayFraction());
+		float dayFraction = ((EnvMan.instance == null) ? 0.3f : EnvMan.instance.GetDayFraction());
 		bool daylight = EnvMan.IsDaylight() || EnvMan.IsDay();
 		float startMin = def.StartTimeMin ?? Plugin.StartDayFractionMin.Value;
 		float startMax = def.StartTimeMax ?? Plugin.StartDayFractionMax.Value;
